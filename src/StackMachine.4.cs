@@ -241,6 +241,48 @@ public partial class StackMachine
 		return returnValue;
 	}
 
+	/// <summary>
+	/// Passes ex to the entered blocks, innermost first, each clause in declared order. A catch
+	/// whose type fits, or a filter, gets the exception on an emptied stack; a finally or fault
+	/// runs, and its end passes the exception on. With no block left, ex leaves Invoke.
+	/// </summary>
+	private void Unwind(Exception ex)
+	{
+		pendingException = ex;
+		HandlerStack.Clear();
+		while (FrameStack.Count != 0)
+		{
+			List<ExecutionContext> clauses = FrameStack.Peek().GetItems();
+			// After a filter declines, the search goes on with the clause behind it.
+			int next = clauses.IndexOf(CurrentInstruction) + 1;
+			CurrentInstruction = null;
+			for (int i = next; i < clauses.Count; i++)
+			{
+				ExecutionContext clause = clauses[i];
+				byte kind = clause.GetKind();
+				if (kind == ClauseFilter)
+				{
+					CurrentInstruction = clause;
+					PushValue(new ObjectValue(ex));
+					ProgramCounter = clause.GetLength();
+					return;
+				}
+				if (kind != ClauseCatch || ResolveType(clause.GetLength()).IsInstanceOfType(ex))
+				{
+					FrameStack.Pop();
+					if (kind == ClauseCatch)
+					{
+						PushValue(new ObjectValue(ex));
+					}
+					ProgramCounter = clause.GetOffset();
+					return;
+				}
+			}
+			FrameStack.Pop();
+		}
+		throw ex;
+	}
+
 	static StackMachine()
 	{
 		constantCache = new Dictionary<int, object>();
@@ -258,6 +300,11 @@ public partial class StackMachine
 		public virtual bool IsEmpty()
 		{
 			return false;
+		}
+
+		public virtual bool HasValue()
+		{
+			return GetValue() != null;
 		}
 
 		public virtual ExceptionHandler AsPrimitive()
@@ -399,6 +446,11 @@ public partial class StackMachine
 	private sealed partial class Int32Value : ExceptionHandler
 	{
 		private int intValue;
+
+		public Int32Value(int value)
+		{
+			intValue = value;
+		}
 
 		public override Type GetClrType()
 		{
@@ -692,6 +744,142 @@ public partial class StackMachine
 		public override StackValue ToUnsignedValue()
 		{
 			return new UInt64Value((ulong)int64Value);
+		}
+
+
+		public Int64Value(long value)
+		{
+			int64Value = value;
+		}
+
+		public override StackValue Clone()
+		{
+			return new Int64Value(int64Value);
+		}
+
+		public override object GetValue()
+		{
+			return int64Value;
+		}
+
+		public override void SetValue(object value)
+		{
+			int64Value = Convert.ToInt64(value);
+		}
+
+		public override bool AsBoolean()
+		{
+			return int64Value != 0L;
+		}
+
+		public override char AsChar()
+		{
+			return (char)int64Value;
+		}
+
+		public override byte AsByte()
+		{
+			return (byte)int64Value;
+		}
+
+		public override sbyte AsSByte()
+		{
+			return (sbyte)int64Value;
+		}
+
+		public override short AsInt16()
+		{
+			return (short)int64Value;
+		}
+
+		public override int AsInt32()
+		{
+			return (int)int64Value;
+		}
+
+		public override long AsInt64()
+		{
+			return int64Value;
+		}
+
+		public override ushort AsUInt16()
+		{
+			return (ushort)int64Value;
+		}
+
+		public override uint AsUInt32()
+		{
+			return (uint)int64Value;
+		}
+
+		public override ulong AsUInt64()
+		{
+			return (ulong)int64Value;
+		}
+
+		public override float AsSingle()
+		{
+			return int64Value;
+		}
+
+		public override double AsDouble()
+		{
+			return int64Value;
+		}
+
+		public override IntPtr AsIntPtr()
+		{
+			// On a 32-bit process the IntPtr(long) constructor throws when the value is out of int
+			// range, so it is cut to its low 32 bits first.
+			long value = IntPtr.Size != 4 ? int64Value : (int)int64Value;
+			return new IntPtr(value);
+		}
+
+		public override UIntPtr AsUIntPtr()
+		{
+			// UIntPtr(ulong) likewise throws on 32-bit for values above uint.MaxValue, so only the
+			// low 32 bits are kept.
+			long value = UIntPtr.Size == 4 ? (uint)int64Value : int64Value;
+			return new UIntPtr((ulong)value);
+		}
+
+		public override object ConvertTo(Type type, bool unsigned)
+		{
+			if (type == typeof(IntPtr))
+			{
+				// An unsigned reading of a negative long exceeds long.MaxValue and throws; -1
+				// fails here.
+				long value = unsigned ? checked((long)(ulong)int64Value) : int64Value;
+				return new IntPtr(value);
+			}
+			if (type == typeof(UIntPtr))
+			{
+				ulong value = unsigned ? (ulong)int64Value : checked((ulong)int64Value);
+				return new UIntPtr(value);
+			}
+			switch (Type.GetTypeCode(type))
+			{
+				case TypeCode.SByte:
+					return unsigned ? checked((sbyte)(ulong)int64Value) : checked((sbyte)int64Value);
+				case TypeCode.Byte:
+					return unsigned ? checked((byte)(ulong)int64Value) : checked((byte)int64Value);
+				case TypeCode.Int16:
+					return unsigned ? checked((short)(ulong)int64Value) : checked((short)int64Value);
+				case TypeCode.UInt16:
+					return unsigned ? checked((ushort)(uint)int64Value) : checked((ushort)int64Value);
+				case TypeCode.Int32:
+					return unsigned ? checked((int)(ulong)int64Value) : checked((int)int64Value);
+				case TypeCode.UInt32:
+					return unsigned ? checked((uint)(ulong)int64Value) : checked((uint)int64Value);
+				case TypeCode.Int64:
+					return unsigned ? checked((long)(ulong)int64Value) : int64Value;
+				case TypeCode.UInt64:
+					return unsigned ? (ulong)int64Value : checked((ulong)int64Value);
+				case TypeCode.Double:
+					return unsigned ? (double)(ulong)int64Value : (double)int64Value;
+				default:
+					throw new ArgumentException();
+			}
 		}
 	}
 }

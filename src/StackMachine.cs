@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 
 public partial class StackMachine
 {
+	private delegate void OpcodeHandler();
+
 	private readonly Dictionary<uint, OpcodeHandler> handlers;
 	private readonly Module module;
 	private readonly long baseAddress;
@@ -21,6 +23,176 @@ public partial class StackMachine
 	private Exception pendingException;
 	private ExecutionContext CurrentInstruction;
 	private List<IntPtr> allocations;
+
+	// Opcode numbers, the key of each handler in handlers. An instruction is its opcode byte and
+	// the inline operands its handler reads (README.md lists them); every other operand, tokens
+	// and offsets included, is popped from the stack.
+	public const byte OpPushInt32 = 0x01;
+	public const byte OpPushInt64 = 0x02;
+	public const byte OpPushSingle = 0x03;
+	public const byte OpPushDouble = 0x04;
+	public const byte OpPushString = 0x05;
+	public const byte OpPop = 0x06;
+	public const byte OpLoadArguments = 0x07;
+	public const byte OpDeclareLocal = 0x08;
+	public const byte OpLoadSlot = 0x09;
+	public const byte OpLoadSlotAddress = 0x0A;
+	public const byte OpStoreSlot = 0x0B;
+	public const byte OpLoadInt32FromMemory = 0x0C;
+	public const byte OpAdd = 0x10;
+	public const byte OpAddChecked = 0x11;
+	public const byte OpAddCheckedUnsigned = 0x12;
+	public const byte OpSub = 0x13;
+	public const byte OpSubChecked = 0x14;
+	public const byte OpSubCheckedUnsigned = 0x15;
+	public const byte OpMul = 0x16;
+	public const byte OpMulChecked = 0x17;
+	public const byte OpMulCheckedUnsigned = 0x18;
+	public const byte OpDiv = 0x19;
+	public const byte OpDivUnsigned = 0x1A;
+	public const byte OpRem = 0x1B;
+	public const byte OpRemUnsigned = 0x1C;
+	public const byte OpAnd = 0x1D;
+	public const byte OpOr = 0x1E;
+	public const byte OpXor = 0x1F;
+	public const byte OpShl = 0x20;
+	public const byte OpShr = 0x21;
+	public const byte OpShrUnsigned = 0x22;
+	public const byte OpNeg = 0x23;
+	public const byte OpNot = 0x24;
+	public const byte OpCompare = 0x25;
+	public const byte OpCompareUnsigned = 0x26;
+	public const byte OpConvert = 0x27;
+	public const byte OpConvertChecked = 0x28;
+	public const byte OpConvertCheckedUnsigned = 0x29;
+	public const byte OpCheckFinite = 0x2A;
+	public const byte OpJump = 0x30;
+	public const byte OpLeave = 0x31;
+	public const byte OpEndFinally = 0x32;
+	public const byte OpEndFilter = 0x33;
+	public const byte OpThrow = 0x34;
+	public const byte OpRethrow = 0x35;
+	public const byte OpDeclareClause = 0x36;
+	public const byte OpEnterTry = 0x37;
+	public const byte OpCastClass = 0x40;
+	public const byte OpIsInstance = 0x41;
+	public const byte OpBox = 0x42;
+	public const byte OpUnbox = 0x43;
+	public const byte OpInitObject = 0x44;
+	public const byte OpLoadToken = 0x45;
+	public const byte OpConstrained = 0x46;
+	public const byte OpCall = 0x50;
+	public const byte OpCallVirtual = 0x51;
+	public const byte OpCallMethod = 0x52;
+	public const byte OpCallRoutine = 0x53;
+	public const byte OpCallRoutineChecked = 0x54;
+	public const byte OpNewObject = 0x55;
+	public const byte OpLoadFunction = 0x56;
+	public const byte OpLoadVirtualFunction = 0x57;
+	public const byte OpNewArray = 0x60;
+	public const byte OpStoreElement = 0x61;
+	public const byte OpLoadElement = 0x62;
+	public const byte OpArrayLength = 0x63;
+	public const byte OpElementAddress = 0x64;
+	public const byte OpFieldAddress = 0x65;
+	public const byte OpStoreIndirect = 0x66;
+	public const byte OpAllocate = 0x67;
+	public const byte OpPointerAddress = 0x68;
+
+	// Clause kinds of OpDeclareClause, as in CIL.
+	public const byte ClauseCatch = 0;
+	public const byte ClauseFilter = 1;
+	public const byte ClauseFinally = 2;
+	public const byte ClauseFault = 4;
+
+	/// <summary>
+	/// A machine over the bytecode at baseAddress, whose metadata tokens resolve in module.
+	/// </summary>
+	public StackMachine(Module module, long baseAddress)
+	{
+		this.module = module;
+		this.baseAddress = baseAddress;
+		HandlerStack = new Stack<ExceptionHandler>();
+		VariableSlots = new List<StackValue>();
+		candidates = new List<Block>();
+		FrameStack = new Stack<Block>();
+		JumpStack = new Stack<int>();
+		allocations = new List<IntPtr>();
+		handlers = new Dictionary<uint, OpcodeHandler>
+		{
+			[OpPushInt32] = () => PushValue(new Int32Value(ReadInt32())),
+			[OpPushInt64] = () => PushValue(new Int64Value(ReadInt64())),
+			[OpPushSingle] = () => PushValue(new SingleValue(ReadSingle())),
+			[OpPushDouble] = () => PushValue(new DoubleValue(ReadDouble())),
+			[OpPushString] = () => PushValue(new HandleValue(ResolveString(PopValue().AsInt32()))),
+			[OpPop] = SkipOperand,
+			[OpLoadArguments] = LoadArguments,
+			[OpDeclareLocal] = DeclareLocal,
+			[OpLoadSlot] = PushItemAt,
+			[OpLoadSlotAddress] = PushWrappedItem,
+			[OpStoreSlot] = ConvertAndAssign,
+			[OpLoadInt32FromMemory] = LoadInt32FromMemory,
+			[OpAdd] = () => Binary((left, right) => ApplyBinaryOperator(left, right, false, false)),
+			[OpAddChecked] = () => Binary((left, right) => ApplyBinaryOperator(left, right, true, false)),
+			[OpAddCheckedUnsigned] = () => Binary((left, right) => ApplyBinaryOperator(left, right, true, true)),
+			[OpSub] = () => Binary((left, right) => Subtract(left, right, false, false)),
+			[OpSubChecked] = () => Binary((left, right) => Subtract(left, right, true, false)),
+			[OpSubCheckedUnsigned] = () => Binary((left, right) => Subtract(left, right, true, true)),
+			[OpMul] = () => Binary((left, right) => Multiply(left, right, false, false)),
+			[OpMulChecked] = () => Binary((left, right) => Multiply(left, right, true, false)),
+			[OpMulCheckedUnsigned] = () => Binary((left, right) => Multiply(left, right, true, true)),
+			[OpDiv] = () => Binary((left, right) => Divide(left, right, false)),
+			[OpDivUnsigned] = () => Binary((left, right) => Divide(left, right, true)),
+			[OpRem] = () => Binary((left, right) => Remainder(left, right, false)),
+			[OpRemUnsigned] = () => Binary((left, right) => Remainder(left, right, true)),
+			[OpAnd] = () => Binary(BitwiseAnd),
+			[OpOr] = () => Binary(BitwiseOr),
+			[OpXor] = () => Binary(BitwiseXor),
+			[OpShl] = () => Binary(ShiftLeft),
+			[OpShr] = () => Binary((value, shift) => ShiftRight(value, shift, false)),
+			[OpShrUnsigned] = () => Binary((value, shift) => ShiftRight(value, shift, true)),
+			[OpNeg] = () => PushValue(Negate(PopValue())),
+			[OpNot] = () => PushValue(BitwiseNot(PopValue())),
+			[OpCompare] = PushNewIndexedValue,
+			[OpCompareUnsigned] = PushBoundIndex,
+			[OpConvert] = ConvertOperand,
+			[OpConvertChecked] = () => ConvertChecked(false),
+			[OpConvertCheckedUnsigned] = () => ConvertChecked(true),
+			[OpCheckFinite] = CheckFiniteDouble,
+			[OpJump] = ReadIndex,
+			[OpLeave] = UnwindStack,
+			[OpEndFinally] = RethrowOrReturn,
+			[OpEndFilter] = HandleCatch,
+			[OpThrow] = ThrowObject,
+			[OpRethrow] = RethrowPending,
+			[OpDeclareClause] = DispatchInstruction,
+			[OpEnterTry] = EnterTry,
+			[OpCastClass] = CheckCast,
+			[OpIsInstance] = BoxValue,
+			[OpBox] = CastAndBox,
+			[OpUnbox] = PushConvertedValues,
+			[OpInitObject] = InitializeValueType,
+			[OpLoadToken] = ResolveToken,
+			[OpConstrained] = ReadTypeToken,
+			[OpCall] = PushMethodFromToken,
+			[OpCallVirtual] = ResolveOverload,
+			[OpCallMethod] = PushMethodBase,
+			[OpCallRoutine] = PushFieldOrMethod,
+			[OpCallRoutineChecked] = PushMemberReference,
+			[OpNewObject] = PushMethodInfo,
+			[OpLoadFunction] = PushMethodRef,
+			[OpLoadVirtualFunction] = ResolveCalledMethod,
+			[OpNewArray] = CreateArrayValue,
+			[OpStoreElement] = StoreArrayElement,
+			[OpLoadElement] = LoadArrayElement,
+			[OpArrayLength] = PushArrayLength,
+			[OpElementAddress] = PushArrayRef,
+			[OpFieldAddress] = PushFieldReference,
+			[OpStoreIndirect] = StoreIndirect,
+			[OpAllocate] = AllocateNative,
+			[OpPointerAddress] = PushPointerReference,
+		};
+	}
 
 	/// <summary>
 	/// Values are stored in primitive form, so a later Pop returns the converted value rather than

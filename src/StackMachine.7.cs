@@ -7,35 +7,35 @@ using System.Reflection;
 using System.Reflection.Emit;
 
 
-public partial class BinaryOperators
+public partial class StackMachine
 {
 	/// <summary>
 	/// Calls a reflected method or constructor with arguments popped from the operand stack. When b
 	/// is true a null target throws instead of being called.
 	/// </summary>
-	private Operand InvokeMethod(MethodBase a, bool b)
+	private StackValue InvokeMethod(MethodBase a, bool b)
 	{
 		MethodInfo mi = a as MethodInfo;
 		ParameterInfo[] parameters = a.GetParameters();
-		Dictionary<int, Operand> dictionary = new Dictionary<int, Operand>();
+		Dictionary<int, StackValue> dictionary = new Dictionary<int, StackValue>();
 		object[] array = new object[parameters.Length];
 		// Arguments are popped last-first, so the loop fills the array from the end to keep
 		// declaration order.
 		for (int num = parameters.Length - 1; num >= 0; num--)
 		{
-			Operand am2 = PopOperand();
-			if (am2.IsNull())
+			StackValue am2 = PopValue();
+			if (am2.IsEmpty())
 			{
-				// Operands for which IsNull holds are remembered so their values can be written
+				// Operands for which IsEmpty holds are remembered so their values can be written
 				// back after the call, as by-reference arguments.
 				dictionary[num] = am2;
 			}
-			array[num] = ConvertValue(am2, parameters[num].ParameterType).GetValue();
+			array[num] = ConvertTo(am2, parameters[num].ParameterType).GetValue();
 		}
-		Operand @this;
+		StackValue @this;
 		if (!a.IsStatic)
 		{
-			@this = PopOperand();
+			@this = PopValue();
 		}
 		else
 		{
@@ -52,12 +52,12 @@ public partial class BinaryOperators
 			// A value-type constructor builds a new boxed instance, and the result is stored back
 			// into the target operand instead of being returned.
 			obj2 = Activator.CreateInstance(a.DeclaringType, array);
-			if (@this != null && @this.IsNull())
+			if (@this != null && @this.IsEmpty())
 			{
-				@this.SetValue(ConvertValue(obj2, a.DeclaringType).GetValue());
+				@this.SetValue(ConvertTo(obj2, a.DeclaringType).GetValue());
 			}
 		}
-		else if (!TryGetNullableMember(a, obj2, ref result, array))
+		else if (!TryGetNullableValue(a, obj2, ref result, array))
 		{
 			// A virtual, non-final method reached with b false is called non-virtually through an
 			// emitted stub, because MethodBase.Invoke always dispatches virtually.
@@ -70,9 +70,9 @@ public partial class BinaryOperators
 					array2[i + 1] = array[i];
 				}
 				DynamicMethod dynamicMethod;
-				lock (dynamicMethodCache)
+				lock (dynamicMethods)
 				{
-					if (!dynamicMethodCache.TryGetValue(a, out dynamicMethod))
+					if (!dynamicMethods.TryGetValue(a, out dynamicMethod))
 					{
 						Type[] array3 = new Type[array2.Length];
 						array3[0] = a.DeclaringType;
@@ -90,22 +90,22 @@ public partial class BinaryOperators
 						{
 							returnType = null;
 						}
-						dynamicMethod = new DynamicMethod(text, returnType, array3, typeof(BinaryOperators).Module, true);
+						dynamicMethod = new DynamicMethod(text, returnType, array3, typeof(StackMachine).Module, true);
 						ILGenerator iLGenerator = dynamicMethod.GetILGenerator();
 						// Address loads let the callee write through to the stub's own argument
 						// slots, which array2 then holds for write-back.
-						iLGenerator.Emit(@this.IsNull() ? OpCodes.Ldarga : OpCodes.Ldarg, (short)0);
+						iLGenerator.Emit(@this.IsEmpty() ? OpCodes.Ldarga : OpCodes.Ldarg, (short)0);
 						for (int num3 = 1; num3 < array3.Length; num3++)
 						{
 							iLGenerator.Emit(dictionary.ContainsKey(num3 - 1) ? OpCodes.Ldarga : OpCodes.Ldarg, (short)num3);
 						}
 						iLGenerator.Emit(OpCodes.Call, mi);
 						iLGenerator.Emit(OpCodes.Ret);
-						dynamicMethodCache[a] = dynamicMethod;
+						dynamicMethods[a] = dynamicMethod;
 					}
 				}
 				result = dynamicMethod.Invoke(null, array2);
-				foreach (KeyValuePair<int, Operand> keyValuePair in dictionary)
+				foreach (KeyValuePair<int, StackValue> keyValuePair in dictionary)
 				{
 					keyValuePair.Value.SetValue(array2[keyValuePair.Key + 1]);
 				}
@@ -118,7 +118,7 @@ public partial class BinaryOperators
 				result = a.Invoke(obj2, array);
 			}
 		}
-		foreach (KeyValuePair<int, Operand> current in dictionary)
+		foreach (KeyValuePair<int, StackValue> current in dictionary)
 		{
 			current.Value.SetValue(array[current.Key]);
 		}
@@ -127,52 +127,52 @@ public partial class BinaryOperators
 			return null;
 		}
 		object result3 = result;
-		return ConvertValue(result3, mi.ReturnType);
+		return ConvertTo(result3, mi.ReturnType);
 	}
 
 	/// <summary>
 	/// Runs a nested bytecode routine at offset a, reading argument and return type tokens there
 	/// and restoring the reader position before the call.
 	/// </summary>
-	private Operand ReadObject(int a, bool b)
+	private StackValue ReadObject(int a, bool b)
 	{
-		int savedOffset = NextOffset;
-		NextOffset = a;
+		int savedOffset = ProgramCounter;
+		ProgramCounter = a;
 		short num = ReadInt16();
 		ushort num2 = (ushort)num;
-		Dictionary<int, Operand> dictionary = new Dictionary<int, Operand>();
+		Dictionary<int, StackValue> dictionary = new Dictionary<int, StackValue>();
 		object[] result = null;
 		if (num2 > 0)
 		{
 			result = new object[(int)num2];
 			for (int num5 = num2 - 1; num5 >= 0; num5--)
 			{
-				Operand am = PopOperand();
-				if (am.IsNull())
+				StackValue am = PopValue();
+				if (am.IsEmpty())
 				{
 					dictionary[num5] = am;
 				}
-				result[num5] = ConvertValue(am, ResolveCachedType(ReadInt32())).GetValue();
+				result[num5] = ConvertTo(am, ResolveType(ReadInt32())).GetValue();
 			}
 		}
 		int returnTypeToken = ReadInt32();
-		a = NextOffset;
-		NextOffset = savedOffset;
+		a = ProgramCounter;
+		ProgramCounter = savedOffset;
 		if (b && (result == null || result[0] == null))
 		{
 			throw new NullReferenceException();
 		}
-		object valueType = new BinaryOperators().Invoke(result, a);
-		foreach (KeyValuePair<int, Operand> pair in dictionary)
+		object valueType = new StackMachine(module, baseAddress).Invoke(result, a);
+		foreach (KeyValuePair<int, StackValue> pair in dictionary)
 		{
 			pair.Value.SetValue(result[pair.Key]);
 		}
 		if (returnTypeToken != 0)
 		{
-			Type type = ResolveCachedType(returnTypeToken);
+			Type type = ResolveType(returnTypeToken);
 			if (type != typeof(void))
 			{
-				return ConvertValue(valueType, type);
+				return ConvertTo(valueType, type);
 			}
 		}
 		return null;

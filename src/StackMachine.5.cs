@@ -1,15 +1,15 @@
 using System;
 using System.Reflection;
 
-public partial class ArithmeticEvaluator
+public partial class StackMachine
 {
 	/// <summary>
 	/// Both operands are converted to one common type first; any type code not handled below throws
 	/// InvalidOperationException.
 	/// </summary>
-	private unsafe Operand Subtract(Operand left, Operand right, bool checkOverflow, bool isUnsigned)
+	private unsafe StackValue Subtract(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
 	{
-		TypeCode commonType = ResolveCommonType(left, right);
+		TypeCode commonType = GetPromotedTypeCode(left, right);
 		switch (commonType)
 		{
 		case TypeCode.Int32:
@@ -17,47 +17,47 @@ public partial class ArithmeticEvaluator
 			int result;
 			if (isUnsigned)
 			{
-				uint a = left.ToUInt32();
-				uint b = right.ToUInt32();
+				uint a = left.AsUInt32();
+				uint b = right.AsUInt32();
 				// Checked unsigned subtraction throws OverflowException when b > a; unchecked
 				// wraps, e.g. 1 - 2 gives 0xFFFFFFFF, read back as int -1.
 				result = (int)(checkOverflow ? checked(a - b) : a - b);
 			}
 			else
 			{
-				int a = left.ToInt322();
-				int b = right.ToInt322();
+				int a = left.AsInt32();
+				int b = right.AsInt32();
 				result = checkOverflow ? checked(a - b) : a - b;
 			}
-			return new Int32Holder(result);
+			return new Int32Value(result);
 		}
 		case TypeCode.Int64:
 		{
 			long result;
 			if (isUnsigned)
 			{
-				ulong a = left.ToUInt64();
-				ulong b = right.ToUInt64();
+				ulong a = left.AsUInt64();
+				ulong b = right.AsUInt64();
 				result = (long)(checkOverflow ? checked(a - b) : a - b);
 			}
 			else
 			{
-				long a = left.ToInt642();
-				long b = right.ToInt642();
+				long a = left.AsInt64();
+				long b = right.AsInt64();
 				result = checkOverflow ? checked(a - b) : a - b;
 			}
-			return new Int64Holder(result);
+			return new Int64Value(result);
 		}
 		case TypeCode.Single:
 		{
-			float a = (isUnsigned ? left.Normalize() : left).ToSingle();
-			float b = (isUnsigned ? right.Normalize() : right).ToSingle();
-			return new FloatValue(a - b);
+			float a = (isUnsigned ? left.ToUnsignedValue() : left).AsSingle();
+			float b = (isUnsigned ? right.ToUnsignedValue() : right).AsSingle();
+			return new SingleValue(a - b);
 		}
 		case TypeCode.Double:
 		{
-			double a = (isUnsigned ? left.Normalize() : left).ToDouble();
-			double b = (isUnsigned ? right.Normalize() : right).ToDouble();
+			double a = (isUnsigned ? left.ToUnsignedValue() : left).AsDouble();
+			double b = (isUnsigned ? right.ToUnsignedValue() : right).AsDouble();
 			return new DoubleValue(a - b);
 		}
 		// A UInt32 or UInt64 common type is treated as a pointer, and the integer difference
@@ -67,14 +67,14 @@ public partial class ArithmeticEvaluator
 			int offset;
 			if (isUnsigned)
 			{
-				uint a = left.ToUInt32();
-				uint b = right.ToUInt32();
+				uint a = left.AsUInt32();
+				uint b = right.AsUInt32();
 				offset = (int)(checkOverflow ? checked(a - b) : a - b);
 			}
 			else
 			{
-				int a = left.ToInt322();
-				int b = right.ToInt322();
+				int a = left.AsInt32();
+				int b = right.AsInt32();
 				offset = checkOverflow ? checked(a - b) : a - b;
 			}
 			// The pointer operand supplies the pointee type; if left's type code differs from the
@@ -90,14 +90,14 @@ public partial class ArithmeticEvaluator
 			long offset;
 			if (isUnsigned)
 			{
-				ulong a = left.ToUInt64();
-				ulong b = right.ToUInt64();
+				ulong a = left.AsUInt64();
+				ulong b = right.AsUInt64();
 				offset = (long)(checkOverflow ? checked(a - b) : a - b);
 			}
 			else
 			{
-				long a = left.ToInt642();
-				long b = right.ToInt642();
+				long a = left.AsInt64();
+				long b = right.AsInt64();
 				offset = checkOverflow ? checked(a - b) : a - b;
 			}
 			PointerValue pointer = left.GetTypeCode() != commonType ? (PointerValue)right : (PointerValue)left;
@@ -110,56 +110,56 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private Operand Multiply(Operand left, Operand right, bool checkOverflow, bool isUnsigned)
+	private StackValue Multiply(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
 	{
-		switch (ResolveCommonType(left, right))
+		switch (GetPromotedTypeCode(left, right))
 		{
 		case TypeCode.Int32:
 		{
 			int result;
 			if (isUnsigned)
 			{
-				uint a = left.ToUInt32();
-				uint b = right.ToUInt32();
+				uint a = left.AsUInt32();
+				uint b = right.AsUInt32();
 				result = (int)(checkOverflow ? checked(a * b) : a * b);
 			}
 			else
 			{
-				int a = left.ToInt322();
-				int b = right.ToInt322();
+				int a = left.AsInt32();
+				int b = right.AsInt32();
 				result = checkOverflow ? checked(a * b) : a * b;
 			}
-			return new Int32Holder(result);
+			return new Int32Value(result);
 		}
 		case TypeCode.Int64:
 		{
 			long result;
 			if (isUnsigned)
 			{
-				ulong a = left.ToUInt64();
-				ulong b = right.ToUInt64();
+				ulong a = left.AsUInt64();
+				ulong b = right.AsUInt64();
 				result = (long)(checkOverflow ? checked(a * b) : a * b);
 			}
 			else
 			{
-				long a = left.ToInt642();
-				long b = right.ToInt642();
+				long a = left.AsInt64();
+				long b = right.AsInt64();
 				result = checkOverflow ? checked(a * b) : a * b;
 			}
-			return new Int64Holder(result);
+			return new Int64Value(result);
 		}
 		case TypeCode.Single:
 		{
-			float a = (isUnsigned ? left.Normalize() : left).ToSingle();
-			float b = (isUnsigned ? right.Normalize() : right).ToSingle();
+			float a = (isUnsigned ? left.ToUnsignedValue() : left).AsSingle();
+			float b = (isUnsigned ? right.ToUnsignedValue() : right).AsSingle();
 			// A float product is returned as a DoubleValue.
 			double product = a * b;
 			return new DoubleValue(product);
 		}
 		case TypeCode.Double:
 		{
-			double a = (isUnsigned ? left.Normalize() : left).ToDouble();
-			double b = (isUnsigned ? right.Normalize() : right).ToDouble();
+			double a = (isUnsigned ? left.ToUnsignedValue() : left).AsDouble();
+			double b = (isUnsigned ? right.ToUnsignedValue() : right).AsDouble();
 			return new DoubleValue(a * b);
 		}
 		default:
@@ -167,57 +167,57 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private Operand Divide(Operand left, Operand right, bool isUnsigned)
+	private StackValue Divide(StackValue left, StackValue right, bool isUnsigned)
 	{
-		switch (ResolveCommonType(left, right))
+		switch (GetPromotedTypeCode(left, right))
 		{
 		case TypeCode.Int32:
 		{
 			int result;
 			if (isUnsigned)
 			{
-				uint a = left.ToUInt32();
-				uint b = right.ToUInt32();
+				uint a = left.AsUInt32();
+				uint b = right.AsUInt32();
 				// A zero divisor throws DivideByZeroException here and in every integer case
 				// below.
 				result = (int)(a / b);
 			}
 			else
 			{
-				int a = left.ToInt322();
-				int b = right.ToInt322();
+				int a = left.AsInt32();
+				int b = right.AsInt32();
 				result = a / b;
 			}
-			return new Int32Holder(result);
+			return new Int32Value(result);
 		}
 		case TypeCode.Int64:
 		{
 			long result;
 			if (isUnsigned)
 			{
-				ulong a = left.ToUInt64();
-				ulong b = right.ToUInt64();
+				ulong a = left.AsUInt64();
+				ulong b = right.AsUInt64();
 				result = (long)(a / b);
 			}
 			else
 			{
-				long a = left.ToInt642();
-				long b = right.ToInt642();
+				long a = left.AsInt64();
+				long b = right.AsInt64();
 				result = a / b;
 			}
-			return new Int64Holder(result);
+			return new Int64Value(result);
 		}
 		case TypeCode.Single:
 		{
-			float a = (isUnsigned ? left.Normalize() : left).ToSingle();
-			float b = (isUnsigned ? right.Normalize() : right).ToSingle();
+			float a = (isUnsigned ? left.ToUnsignedValue() : left).AsSingle();
+			float b = (isUnsigned ? right.ToUnsignedValue() : right).AsSingle();
 			// Float division by zero gives infinity or NaN and does not throw.
-			return new FloatValue(a / b);
+			return new SingleValue(a / b);
 		}
 		case TypeCode.Double:
 		{
-			double a = (isUnsigned ? left.Normalize() : left).ToDouble();
-			double b = (isUnsigned ? right.Normalize() : right).ToDouble();
+			double a = (isUnsigned ? left.ToUnsignedValue() : left).AsDouble();
+			double b = (isUnsigned ? right.ToUnsignedValue() : right).AsDouble();
 			return new DoubleValue(a / b);
 		}
 		default:
@@ -225,7 +225,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private Operand Remainder(Operand left, Operand right, bool isUnsigned)
+	private StackValue Remainder(StackValue left, StackValue right, bool isUnsigned)
 	{
 		// Dispatch uses only the left operand's type code, so right is converted to left's width;
 		// float operands throw.
@@ -234,36 +234,36 @@ public partial class ArithmeticEvaluator
 		case TypeCode.Int32:
 			if (isUnsigned)
 			{
-				uint a = left.ToUInt32();
-				uint b = right.ToUInt32();
-				return new Int32Holder((int)(a % b));
+				uint a = left.AsUInt32();
+				uint b = right.AsUInt32();
+				return new Int32Value((int)(a % b));
 			}
-			return new Int32Holder(left.ToInt322() % right.ToInt322());
+			return new Int32Value(left.AsInt32() % right.AsInt32());
 		case TypeCode.Int64:
 			if (isUnsigned)
 			{
-				ulong a = left.ToUInt64();
-				ulong b = right.ToUInt64();
-				return new Int64Holder((long)(a % b));
+				ulong a = left.AsUInt64();
+				ulong b = right.AsUInt64();
+				return new Int64Value((long)(a % b));
 			}
-			return new Int64Holder(left.ToInt642() % right.ToInt642());
+			return new Int64Value(left.AsInt64() % right.AsInt64());
 		default:
 			throw new InvalidOperationException();
 		}
 	}
 
-	private Operand BitwiseXor(Operand left, Operand right)
+	private StackValue BitwiseXor(StackValue left, StackValue right)
 	{
-		switch (ResolveCommonType(left, right))
+		switch (GetPromotedTypeCode(left, right))
 		{
 		case TypeCode.Int32:
-			return new Int32Holder(left.ToInt322() ^ right.ToInt322());
+			return new Int32Value(left.AsInt32() ^ right.AsInt32());
 		case TypeCode.Int64:
-			return new Int64Holder(left.ToInt642() ^ right.ToInt642());
+			return new Int64Value(left.AsInt64() ^ right.AsInt64());
 		case TypeCode.Single:
 			// For float types the result ignores both operands: NaN in a 32-bit process
 			// (IntPtr.Size == 4), otherwise zero.
-			return new FloatValue(IntPtr.Size == 4 ? float.NaN : 0f);
+			return new SingleValue(IntPtr.Size == 4 ? float.NaN : 0f);
 		case TypeCode.Double:
 			return new DoubleValue(IntPtr.Size == 4 ? double.NaN : 0d);
 		default:

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-public partial class ArithmeticEvaluator
+public partial class StackMachine
 {
-    private sealed partial class FieldHolder : TypedHolderBase
+    private sealed partial class FieldHolder : AccessorBase
     {
         public override void SetValue(object value)
         {
-            fieldInfo.SetValue(target, value);
+            field.SetValue(target, value);
         }
     }
 
@@ -17,7 +17,7 @@ public partial class ArithmeticEvaluator
     /// This aliases one slot of a live array. Clones share the same array, so a write through
     /// either one is seen by both.
     /// </summary>
-    private sealed class ArrayElement : TypedHolderBase
+    private sealed class ArrayElement : AccessorBase
     {
         private Array array;
         private int index;
@@ -30,13 +30,13 @@ public partial class ArithmeticEvaluator
 
         public override Type GetClrType() => array.GetType().GetElementType();
 
-        public override Operand Clone() => new ArrayElement(array, index);
+        public override StackValue Clone() => new ArrayElement(array, index);
         public override object GetValue() => array.GetValue(index);
         public override void SetValue(object value) => array.SetValue(value, index);
     }
 
 
-    private sealed class MethodHandleValue : EmptyValue
+    private sealed class MethodHandleValue : ExceptionHandler
     {
         private MethodBase method;
 
@@ -44,20 +44,20 @@ public partial class ArithmeticEvaluator
 
         public override Type GetClrType() => typeof(MethodBase);
 
-        public override Operand Clone() => new MethodHandleValue(method);
+        public override StackValue Clone() => new MethodHandleValue(method);
         public override object GetValue() => method;
         public override void SetValue(object value) => method = (MethodBase)value;
         /// <summary>
-        /// A null method makes this false. ToIntPtr below needs a non-null method.
+        /// A null method makes this false. AsIntPtr below needs a non-null method.
         /// </summary>
-        public override bool ToBoolean() => !object.ReferenceEquals(method, null);
-        public override IntPtr ToIntPtr() => method.MethodHandle.GetFunctionPointer();
+        public override bool AsBoolean() => !object.ReferenceEquals(method, null);
+        public override IntPtr AsIntPtr() => method.MethodHandle.GetFunctionPointer();
     }
 
-    private sealed class IntPtrValue : EmptyValue
+    private sealed class IntPtrValue : ExceptionHandler
     {
         private IntPtr address;
-        private Operand wrapped;
+        private StackValue wrapped;
 
         public IntPtrValue(IntPtr ptr)
         {
@@ -67,26 +67,26 @@ public partial class ArithmeticEvaluator
             wrapped = WrapIntPtr(address);
         }
 
-        private static Operand WrapIntPtr(IntPtr ptr)
+        private static StackValue WrapIntPtr(IntPtr ptr)
         {
-            // The holder width follows the process bitness: 4 bytes gives Int32Holder, 8 gives
-            // Int64Holder.
+            // The holder width follows the process bitness: 4 bytes gives Int32Value, 8 gives
+            // Int64Value.
             if (IntPtr.Size == 4)
             {
                 int value = ptr.ToInt32();
-                return new Int32Holder(value);
+                return new Int32Value(value);
             }
             else
             {
                 long value = ptr.ToInt64();
-                return new Int64Holder(value);
+                return new Int64Value(value);
             }
         }
 
         public override Type GetClrType() => typeof(IntPtr);
         public override TypeCode GetTypeCode() => wrapped.GetTypeCode();
 
-        public override Operand Clone() => new IntPtrValue(address);
+        public override StackValue Clone() => new IntPtrValue(address);
         public override object GetValue() => address;
 
         public override void SetValue(object value)
@@ -95,36 +95,36 @@ public partial class ArithmeticEvaluator
             wrapped = WrapIntPtr(address);
         }
 
-        public override bool ToBoolean() => address != IntPtr.Zero;
+        public override bool AsBoolean() => address != IntPtr.Zero;
 
-        public override sbyte ToSByte() => wrapped.ToSByte();
-        public override short ToInt16() => wrapped.ToInt16();
-        public override int ToInt322() => wrapped.ToInt322();
-        public override long ToInt642() => wrapped.ToInt642();
+        public override sbyte AsSByte() => wrapped.AsSByte();
+        public override short AsInt16() => wrapped.AsInt16();
+        public override int AsInt32() => wrapped.AsInt32();
+        public override long AsInt64() => wrapped.AsInt64();
 
-        public override byte ToByte() => wrapped.ToByte();
-        public override ushort ToUInt16() => wrapped.ToUInt16();
-        public override uint ToUInt32() => wrapped.ToUInt32();
-        public override ulong ToUInt64() => wrapped.ToUInt64();
+        public override byte AsByte() => wrapped.AsByte();
+        public override ushort AsUInt16() => wrapped.AsUInt16();
+        public override uint AsUInt32() => wrapped.AsUInt32();
+        public override ulong AsUInt64() => wrapped.AsUInt64();
 
-        public override float ToSingle() => wrapped.ToSingle();
-        public override double ToDouble() => wrapped.ToDouble();
+        public override float AsSingle() => wrapped.AsSingle();
+        public override double AsDouble() => wrapped.AsDouble();
 
         /// <summary>
         /// This returns the stored pointer directly instead of going through the holder.
         /// </summary>
-        public override IntPtr ToIntPtr() => address;
-        public override UIntPtr ToUIntPtr() => wrapped.ToUIntPtr();
+        public override IntPtr AsIntPtr() => address;
+        public override UIntPtr AsUIntPtr() => wrapped.AsUIntPtr();
 
         public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
     }
 
-    private sealed class NUIntValue : EmptyValue
+    private sealed class UIntPtrValue : ExceptionHandler
     {
         private UIntPtr address;
-        private Operand wrapped;
+        private StackValue wrapped;
 
-        public NUIntValue(UIntPtr ptr)
+        public UIntPtrValue(UIntPtr ptr)
         {
             address = ptr;
             wrapped = WrapUIntPtr(address);
@@ -132,27 +132,27 @@ public partial class ArithmeticEvaluator
 
         /// <summary>
         /// The unsigned pointer is reinterpreted as signed so it can be held by the signed holders.
-        /// For example 0xFFFFFFFF on a 32-bit process becomes Int32Holder(-1), and the unsigned
+        /// For example 0xFFFFFFFF on a 32-bit process becomes Int32Value(-1), and the unsigned
         /// conversions recover the original bits.
         /// </summary>
-        private static Operand WrapUIntPtr(UIntPtr ptr)
+        private static StackValue WrapUIntPtr(UIntPtr ptr)
         {
             if (IntPtr.Size == 4)
             {
                 uint value = ptr.ToUInt32();
-                return new Int32Holder((int)value);
+                return new Int32Value((int)value);
             }
             else
             {
                 ulong value = ptr.ToUInt64();
-                return new Int64Holder((long)value);
+                return new Int64Value((long)value);
             }
         }
 
         public override Type GetClrType() => typeof(UIntPtr);
         public override TypeCode GetTypeCode() => wrapped.GetTypeCode();
 
-        public override Operand Clone() => new NUIntValue(address);
+        public override StackValue Clone() => new UIntPtrValue(address);
         public override object GetValue() => address;
 
         public override void SetValue(object value)
@@ -161,64 +161,66 @@ public partial class ArithmeticEvaluator
             wrapped = WrapUIntPtr(address);
         }
 
-        public override bool ToBoolean() => address != UIntPtr.Zero;
+        public override bool AsBoolean() => address != UIntPtr.Zero;
 
-        public override sbyte ToSByte() => wrapped.ToSByte();
-        public override short ToInt16() => wrapped.ToInt16();
-        public override int ToInt322() => wrapped.ToInt322();
-        public override long ToInt642() => wrapped.ToInt642();
+        public override sbyte AsSByte() => wrapped.AsSByte();
+        public override short AsInt16() => wrapped.AsInt16();
+        public override int AsInt32() => wrapped.AsInt32();
+        public override long AsInt64() => wrapped.AsInt64();
 
-        public override byte ToByte() => wrapped.ToByte();
-        public override ushort ToUInt16() => wrapped.ToUInt16();
-        public override uint ToUInt32() => wrapped.ToUInt32();
-        public override ulong ToUInt64() => wrapped.ToUInt64();
+        public override byte AsByte() => wrapped.AsByte();
+        public override ushort AsUInt16() => wrapped.AsUInt16();
+        public override uint AsUInt32() => wrapped.AsUInt32();
+        public override ulong AsUInt64() => wrapped.AsUInt64();
 
-        public override float ToSingle() => wrapped.ToSingle();
-        public override double ToDouble() => wrapped.ToDouble();
+        public override float AsSingle() => wrapped.AsSingle();
+        public override double AsDouble() => wrapped.AsDouble();
 
-        public override IntPtr ToIntPtr() => wrapped.ToIntPtr();
+        public override IntPtr AsIntPtr() => wrapped.AsIntPtr();
         /// <summary>
         /// This returns the stored pointer directly instead of going through the holder.
         /// </summary>
-        public override UIntPtr ToUIntPtr() => address;
+        public override UIntPtr AsUIntPtr() => address;
 
         public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
     }
 
-    private sealed partial class EnumValue : EmptyValue
+    private sealed partial class EnumValue : ExceptionHandler
     {
         private Enum enumValue;
-        private Operand wrapped;
+        private StackValue wrapped;
+
+        public EnumValue(Enum value) => SetValue(value);
 
         /// <summary>
         /// Every enum is reduced to a 32- or 64-bit signed holder by the size of its underlying
         /// type. Underlying types other than the eight integer ones throw.
         /// </summary>
-        private static Operand WrapEnum(Enum value)
+        private static StackValue WrapEnum(Enum value)
         {
             switch (value.GetTypeCode())
             {
                 // Byte and UInt16 always fit in an int. A UInt32 value above int.MaxValue keeps
                 // its bits but reads as negative, so 4000000000 becomes -294967296.
                 case TypeCode.Byte:  case TypeCode.UInt16: case TypeCode.UInt32:
-                    return new Int32Holder((int)System.Convert.ToUInt32(value));
+                    return new Int32Value((int)System.Convert.ToUInt32(value));
                 case TypeCode.SByte: case TypeCode.Int16: case TypeCode.Int32:
                     int i32 = System.Convert.ToInt32(value);
-                    return new Int32Holder(i32);
+                    return new Int32Value(i32);
                 case TypeCode.Int64:
-                    return new Int64Holder(System.Convert.ToInt64(value));
+                    return new Int64Value(System.Convert.ToInt64(value));
                 case TypeCode.UInt64:
                     // A UInt64 value keeps its bit pattern as a long, so ulong.MaxValue is stored
                     // as -1.
-                    return new Int64Holder((long)System.Convert.ToUInt64(value));
+                    return new Int64Value((long)System.Convert.ToUInt64(value));
 
                 default: throw new InvalidOperationException();
             }
         }
 
-        public override Operand Normalize() => wrapped.Normalize();
+        public override StackValue ToUnsignedValue() => wrapped.ToUnsignedValue();
 
-        public override Operand Clone() => new EnumValue(enumValue);
+        public override StackValue Clone() => new EnumValue(enumValue);
         public override Type GetClrType() => enumValue.GetType();
 
         public override TypeCode GetTypeCode() => wrapped.GetTypeCode();
@@ -234,43 +236,49 @@ public partial class ArithmeticEvaluator
             wrapped   = WrapEnum(enumValue);
         }
 
-        public override byte ToByte() => wrapped.ToByte();
-        public override sbyte ToSByte() => wrapped.ToSByte();
-        public override short ToInt16() => wrapped.ToInt16();
-        public override ushort ToUInt16() => wrapped.ToUInt16();
-        public override int ToInt322() => wrapped.ToInt322();
-        public override uint ToUInt32() => wrapped.ToUInt32();
-        public override long ToInt642() => wrapped.ToInt642();
-        public override ulong ToUInt64() => wrapped.ToUInt64();
-        public override float ToSingle() => wrapped.ToSingle();
-        public override double ToDouble() => wrapped.ToDouble();
+        public override byte AsByte() => wrapped.AsByte();
+        public override sbyte AsSByte() => wrapped.AsSByte();
+        public override short AsInt16() => wrapped.AsInt16();
+        public override ushort AsUInt16() => wrapped.AsUInt16();
+        public override int AsInt32() => wrapped.AsInt32();
+        public override uint AsUInt32() => wrapped.AsUInt32();
+        public override long AsInt64() => wrapped.AsInt64();
+        public override ulong AsUInt64() => wrapped.AsUInt64();
+        public override float AsSingle() => wrapped.AsSingle();
+        public override double AsDouble() => wrapped.AsDouble();
 
-        public override IntPtr ToIntPtr()
+        public override IntPtr AsIntPtr()
         {
             // On a 32-bit process the int is sign-extended into the long, so it always fits in the
             // 32-bit IntPtr constructor.
-            long ptr = IntPtr.Size == 4 ? ToInt322() : ToInt642();
+            long ptr = IntPtr.Size == 4 ? AsInt32() : AsInt64();
             return new IntPtr(ptr);
         }
 
-        public override UIntPtr ToUIntPtr()
+        public override UIntPtr AsUIntPtr()
         {
-            ulong ptr = IntPtr.Size == 4 ? ToUInt32() : ToUInt64();
+            ulong ptr = IntPtr.Size == 4 ? AsUInt32() : AsUInt64();
             return new UIntPtr(ptr);
         }
 
         public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
     }
 
-    private sealed partial class PointerOperand : TypedHolderBase
+    private sealed partial class PointerOperand : AccessorBase
     {
         private IntPtr address;
         private Type type;
 
+        public PointerOperand(IntPtr address, Type type)
+        {
+            this.address = address;
+            this.type = type;
+        }
+
         public override Type GetClrType() => typeof(Pointer);
         public override TypeCode GetTypeCode() => TypeCode.Empty;
 
-        public override Operand Clone() => new PointerOperand(address, type);
+        public override StackValue Clone() => new PointerOperand(address, type);
 
         public override object GetValue()
         {
@@ -300,7 +308,7 @@ public partial class ArithmeticEvaluator
             {
                 case TypeCode.SByte:  Marshal.WriteByte(address,  (byte)Convert.ToSByte(value)); break;
                 case TypeCode.Byte:   Marshal.WriteByte(address,  Convert.ToByte(value));        break;
-                // A char is written as its 16-bit code unit, matching ToChar below.
+                // A char is written as its 16-bit code unit, matching AsChar below.
                 case TypeCode.Char:   Marshal.WriteInt16(address, Convert.ToChar(value));        break;
                 case TypeCode.Int16:  Marshal.WriteInt16(address, Convert.ToInt16(value));       break;
                 case TypeCode.UInt16: Marshal.WriteInt16(address, (short)Convert.ToUInt16(value)); break;
@@ -310,7 +318,7 @@ public partial class ArithmeticEvaluator
                 case TypeCode.UInt64: Marshal.WriteInt64(address, (long)Convert.ToUInt64(value)); break;
 
                 // Floats are stored as their raw IEEE bits. For example 1.0f is written as the int
-                // 0x3F800000, and ToSingle reverses this.
+                // 0x3F800000, and AsSingle reverses this.
                 case TypeCode.Single:
                 {
                     var v = Convert.ToSingle(value);
@@ -332,69 +340,95 @@ public partial class ArithmeticEvaluator
             }
         }
 
-        public override sbyte ToSByte()  => (sbyte)Marshal.ReadByte(address);
-        public override short ToInt16()  => Marshal.ReadInt16(address);
-        public override int ToInt322()   => Marshal.ReadInt32(address);
-        public override long ToInt642()  => Marshal.ReadInt64(address);
+        public override sbyte AsSByte()  => (sbyte)Marshal.ReadByte(address);
+        public override short AsInt16()  => Marshal.ReadInt16(address);
+        public override int AsInt32()   => Marshal.ReadInt32(address);
+        public override long AsInt64()  => Marshal.ReadInt64(address);
 
-        public override char ToChar()    => (char)Marshal.ReadInt16(address);
-        public override byte ToByte()    => Marshal.ReadByte(address);
+        public override char AsChar()    => (char)Marshal.ReadInt16(address);
+        public override byte AsByte()    => Marshal.ReadByte(address);
         /// <summary>
         /// Unsigned reads reuse the signed reads and cast the result. For example a stored 0xFFFF
         /// reads as -1 and becomes 65535.
         /// </summary>
-        public override ushort ToUInt16()=> (ushort)Marshal.ReadInt16(address);
-        public override uint ToUInt32()  => (uint)Marshal.ReadInt32(address);
-        public override ulong ToUInt64() => (ulong)Marshal.ReadInt64(address);
+        public override ushort AsUInt16()=> (ushort)Marshal.ReadInt16(address);
+        public override uint AsUInt32()  => (uint)Marshal.ReadInt32(address);
+        public override ulong AsUInt64() => (ulong)Marshal.ReadInt64(address);
 
-        public override float ToSingle()
+        public override float AsSingle()
         {
-            byte[] bytes = BitConverter.GetBytes(ToInt322());
+            byte[] bytes = BitConverter.GetBytes(AsInt32());
             return BitConverter.ToSingle(bytes, 0);
         }
 
-        public override double ToDouble()
+        public override double AsDouble()
         {
-            byte[] bytes = BitConverter.GetBytes(ToInt642());
+            byte[] bytes = BitConverter.GetBytes(AsInt64());
             return BitConverter.ToDouble(bytes, 0);
         }
 
-        public override IntPtr ToIntPtr()
+        public override IntPtr AsIntPtr()
         {
             // This reads a pointer-sized integer from the address, so it dereferences once instead
             // of returning the address itself.
-            long ptr = IntPtr.Size == 8 ? ToInt642() : ToInt322();
+            long ptr = IntPtr.Size == 8 ? AsInt64() : AsInt32();
             return new IntPtr(ptr);
         }
 
-        public override UIntPtr ToUIntPtr()
+        public override UIntPtr AsUIntPtr()
         {
-            ulong ptr = IntPtr.Size == 8 ? ToUInt64() : ToUInt32();
+            ulong ptr = IntPtr.Size == 8 ? AsUInt64() : AsUInt32();
             return new UIntPtr(ptr);
         }
     }
 
-    private sealed class Frame
+    /// <summary>
+    /// One handler clause of a Block: kind (ClauseCatch, ClauseFilter, ClauseFinally or
+    /// ClauseFault), the handler offset, and for a catch its type token, for a filter the offset of
+    /// the filter code.
+    /// </summary>
+    private sealed class ExecutionContext
     {
         private byte kind;
         private int offset;
         private int length;
+
+        public ExecutionContext(byte kind, int offset, int length)
+        {
+            this.kind = kind;
+            this.offset = offset;
+            this.length = length;
+        }
 
         public byte GetKind() => kind;
         public int GetOffset() => offset;
         public int GetLength() => length;
     }
 
-    private sealed partial class Frame2
+    /// <summary>
+    /// A protected region from offset primary to offset secondary, with its handler clauses in the
+    /// order they were declared.
+    /// </summary>
+    private sealed partial class Block
     {
         private int primary;
         private int secondary;
-        private List<Frame> items;
+        private List<ExecutionContext> items;
+
+        public Block(int primary, int secondary)
+        {
+            this.primary = primary;
+            this.secondary = secondary;
+            items = new List<ExecutionContext>();
+        }
 
         public int GetPrimary() => primary;
         public int GetSecondary() => secondary;
+        public List<ExecutionContext> GetItems() => items;
 
-        public int CompareTo(Frame2 other)
+        public void Add(byte kind, int offset, int length) => items.Add(new ExecutionContext(kind, offset, length));
+
+        public int CompareTo(Block other)
         {
             // A null argument sorts before any instance.
             if (other == null) return 1;
