@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
@@ -77,6 +78,22 @@ public sealed class Bytecode
             }
             bytes.AddRange(BitConverter.GetBytes(operand is Type type ? TokenOf(type) : 0));
         }
+        return this;
+    }
+
+    /// <summary>
+    /// Places the label and the header that OpCallRoutine reads there: the argument count, the
+    /// argument types last first, and the return type (none for void); the routine's code follows.
+    /// </summary>
+    public Bytecode Routine(string label, Type returnType, params Type[] parameters)
+    {
+        Label(label);
+        bytes.AddRange(BitConverter.GetBytes((short)parameters.Length));
+        foreach (Type type in parameters.Reverse())
+        {
+            bytes.AddRange(BitConverter.GetBytes(TokenOf(type)));
+        }
+        bytes.AddRange(BitConverter.GetBytes(returnType == null ? 0 : TokenOf(returnType)));
         return this;
     }
 

@@ -134,7 +134,7 @@ public partial class StackMachine
 
     /// <summary>
     /// Pops kind, second and first, and pushes the comparison result. This differs from
-    /// PushBoundIndex only in the flag passed to Compare.
+    /// PushBoundIndex only in the flag passed to CompareValues.
     /// </summary>
     private void PushNewIndexedValue()
     {
@@ -262,15 +262,19 @@ public partial class StackMachine
     /// <summary>
     /// Pops the destination index, then the target offset. Each control frame whose secondary
     /// offset lies below the target is left, and its kind-2 handler offsets are pushed in reverse,
-    /// so the first handler is popped and run first and the destination runs last.
+    /// outermost frame first, so the innermost frame's first handler is popped and run first and
+    /// the destination runs last.
     /// </summary>
     private void UnwindStack()
     {
         this.JumpStack.Push(this.PopValue().AsInt32());
         int target = this.PopValue().AsInt32();
+        List<Block> left = new List<Block>();
         while (this.FrameStack.Count != 0 && target > this.FrameStack.Peek().GetSecondary())
+            left.Insert(0, this.FrameStack.Pop());
+        foreach (Block block in left)
         {
-            List<ExecutionContext> handlers = this.FrameStack.Pop().GetItems();
+            List<ExecutionContext> handlers = block.GetItems();
             for (int i = handlers.Count; i > 0; i--)
             {
                 ExecutionContext handler = handlers[i - 1];
