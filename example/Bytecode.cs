@@ -6,8 +6,9 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// Lays out bytecode for StackMachine: opcodes with their inline operands, and metadata tokens of
-/// this example's module pushed as constants. Offset 0 stays unused, because a jump to 0 ends
-/// Invoke; a program starts at offset 1.
+/// this example's module pushed as constants: a type or member of another assembly has a token
+/// there only where the example's own code refers to it. Offset 0 stays unused, because a jump to
+/// 0 ends Invoke; a program starts at offset 1.
 /// </summary>
 public sealed class Bytecode
 {
