@@ -46,7 +46,7 @@ public partial class ArithmeticEvaluator
 				case TypeCode.Int64:
 					return unsigned ? (long)(uint)intValue : (long)intValue;
 				case TypeCode.UInt64:
-					return unsigned ? (uint)intValue : checked((uint)intValue);
+					return unsigned ? (ulong)(uint)intValue : checked((ulong)intValue);
 				case TypeCode.Double:
 					return unsigned ? (double)(uint)intValue : (double)intValue;
 				default:
@@ -352,8 +352,12 @@ public partial class ArithmeticEvaluator
 					return checked((int)floatValue);
 				case TypeCode.UInt32:
 					return checked((uint)floatValue);
+				case TypeCode.Int64:
+					return checked((long)floatValue);
 				case TypeCode.UInt64:
 					return checked((ulong)floatValue);
+				case TypeCode.Double:
+					return (double)floatValue;
 				default:
 					throw new ArgumentException();
 			}

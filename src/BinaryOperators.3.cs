@@ -40,7 +40,7 @@ public partial class BinaryOperators {
             case TypeCode.Int64:
                 return asUnsigned ? (long)(uint)int32Value : int32Value;
             case TypeCode.UInt64:
-                return asUnsigned ? (uint)int32Value : checked((uint)int32Value);
+                return asUnsigned ? (ulong)(uint)int32Value : checked((ulong)int32Value);
             case TypeCode.Double:
                 // The unsigned path turns -1 into 4294967295.0 rather than -1.0.
                 return asUnsigned ? (double)(uint)int32Value : int32Value;

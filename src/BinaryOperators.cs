@@ -97,9 +97,10 @@ public partial class BinaryOperators {
                 returnvalue = o;
             }
             else if (method.Name.Equals("GetValueOrDefault")) {
-                // An empty nullable yields the underlying type's default, e.g. 0 for int?.
+                // An empty nullable yields the fallback argument, or else the underlying type's
+                // default, e.g. 0 for int?.
                 if (o == null)
-                    o = Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
+                    o = args.Length > 0 ? args[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
 
                 returnvalue = o;
             }

@@ -156,9 +156,9 @@ public partial class StackMachine
         }
         if (m == null)
         {
-            // For a null receiver, a new instance of the underlying type stands in for its
-            // default, for example 0 for int.
-            m = Activator.CreateInstance(Nullable.GetUnderlyingType(e.DeclaringType));
+            // For a null receiver, the overload's fallback argument, or else a new instance of the
+            // underlying type, stands in for its default, for example 0 for int.
+            m = s.Length > 0 ? s[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(e.DeclaringType));
         }
         p = m;
         return true;

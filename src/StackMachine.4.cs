@@ -196,6 +196,7 @@ public partial class StackMachine
 		{
 			((IDisposable)enumerator).Dispose();
 		}
+		allocations.Clear();
 	}
 
 	public object Invoke(object[] arguments, int programCounter)
@@ -693,14 +694,13 @@ public partial class StackMachine
 						}
 						return result;
 					}
-				// For UInt64 the result is held in a uint and returned boxed as uint, not ulong; a
-				// negative signed source throws OverflowException.
+				// For UInt64 a negative signed source throws OverflowException.
 				case TypeCode.UInt64:
 					{
-						uint result;
+						ulong result;
 						if (!unsignedSource)
 						{
-							result = checked((uint)intValue);
+							result = checked((ulong)intValue);
 						}
 						else
 						{

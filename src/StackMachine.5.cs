@@ -152,9 +152,8 @@ public partial class StackMachine
 		{
 			float a = (isUnsigned ? left.ToUnsignedValue() : left).AsSingle();
 			float b = (isUnsigned ? right.ToUnsignedValue() : right).AsSingle();
-			// A float product is returned as a DoubleValue.
 			double product = a * b;
-			return new DoubleValue(product);
+			return new SingleValue((float)product);
 		}
 		case TypeCode.Double:
 		{

@@ -106,7 +106,7 @@ public partial class StackMachine
 
     /// <summary>
     /// The type token is on top with the target beneath it. Nullable types and reference types
-    /// reset to null; for other value types, each field is set to its type's default.
+    /// reset to null; for other value types, each instance field is set to its type's default.
     /// </summary>
     private void InitializeValueType()
     {
@@ -120,13 +120,15 @@ public partial class StackMachine
         }
         if (type.IsValueType)
         {
-            FieldInfo[] fields = type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo[] fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            object value = target.GetValue();
             for (int i = 0; i < fields.Length; i++)
             {
                 FieldInfo field = fields[i];
                 object defaultValue = field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null;
-                field.SetValue(target.GetValue(), defaultValue);
+                field.SetValue(value, defaultValue);
             }
+            target.SetValue(value);
             return;
         }
         target.SetValue(null);

@@ -92,12 +92,13 @@ public partial class StackMachine
 						}
 						dynamicMethod = new DynamicMethod(text, returnType, array3, typeof(StackMachine).Module, true);
 						ILGenerator iLGenerator = dynamicMethod.GetILGenerator();
-						// Address loads let the callee write through to the stub's own argument
-						// slots, which array2 then holds for write-back.
-						iLGenerator.Emit(@this.IsEmpty() ? OpCodes.Ldarga : OpCodes.Ldarg, (short)0);
+						// The loads follow the method alone, since the stub is cached for it: a value
+						// type's this goes by address, and a by-reference parameter is an address
+						// already, so the callee writes through to array2 for write-back.
+						iLGenerator.Emit(a.DeclaringType.IsValueType ? OpCodes.Ldarga : OpCodes.Ldarg, (short)0);
 						for (int num3 = 1; num3 < array3.Length; num3++)
 						{
-							iLGenerator.Emit(dictionary.ContainsKey(num3 - 1) ? OpCodes.Ldarga : OpCodes.Ldarg, (short)num3);
+							iLGenerator.Emit(OpCodes.Ldarg, (short)num3);
 						}
 						iLGenerator.Emit(OpCodes.Call, mi);
 						iLGenerator.Emit(OpCodes.Ret);

@@ -128,11 +128,14 @@ public partial class StackMachine {
                 return checked((int)singleValue);
             case TypeCode.UInt32:
                 return checked((uint)singleValue);
+            case TypeCode.Int64:
+                return checked((long)singleValue);
             case TypeCode.UInt64:
                 return checked((ulong)singleValue);
+            case TypeCode.Double:
+                return (double)singleValue;
             default:
-                // Int64, Double and Single have no case here and are rejected along with other
-                // types.
+                // Single has no case here and is rejected along with other types.
                 throw new ArgumentException();
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using Xunit;
 
 /// <summary>One test a job: the example's programs, run through StackMachine.</summary>
@@ -48,5 +49,13 @@ public class JobTests
     public void NativeMemory()
     {
         Assert.Equal(new object[] { 1.5, BitConverter.DoubleToInt64Bits(1.5) }, Jobs.NativeMemory().Run(1.5));
+        // One machine run twice frees each block once: { allocate 16 bytes; return the pointer; }
+        byte[] code = { 0, StackMachine.OpPushInt32, 16, 0, 0, 0, StackMachine.OpAllocate, StackMachine.OpPushInt32, 0, 0, 0, 0, StackMachine.OpJump };
+        IntPtr address = Marshal.AllocHGlobal(code.Length);
+        Marshal.Copy(code, 0, address, code.Length);
+        StackMachine machine = new StackMachine(typeof(Bytecode).Module, address.ToInt64());
+        machine.Invoke(new object[0], 1);
+        machine.Invoke(new object[0], 1);
+        Marshal.FreeHGlobal(address);
     }
 }

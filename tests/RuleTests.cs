@@ -40,6 +40,7 @@ public class RuleTests
         Assert.Throws<OverflowException>(() => Run(code => code.Int64(long.MaxValue).Int32(2).Op(OpMulChecked)));
         Assert.Throws<OverflowException>(() => Run(code => code.Int64(1L << 40).Token(typeof(int)).Op(OpConvertChecked)));
         Assert.Throws<OverflowException>(() => Run(code => code.Double(double.NaN).Op(OpCheckFinite)));
+        Assert.Equal(2L, Run(code => code.Single(2.5f).Token(typeof(long)).Op(OpConvertChecked)));
     }
 
     [Fact]
@@ -105,6 +106,9 @@ public class RuleTests
         Assert.Equal("text", Run(code => code.Op(OpLoadArguments).Slot(OpLoadSlot, 0).Slot(OpLoadSlot, 0)
             .Token(ObjectToString).Op(OpLoadVirtualFunction).Op(OpCallMethod), "text"));
         Assert.Throws<NullReferenceException>(() => Run(code => code.Op(OpLoadArguments).Slot(OpLoadSlot, 0).Token(ObjectToString).Op(OpCallVirtual), new object[] { null }));
+        // An empty int? answers GetValueOrDefault(7) with 7.
+        Assert.Equal(7, Run(code => code.Op(OpLoadArguments).Slot(OpLoadSlot, 0).Int32(7).Slot(OpLoadSlot, 1).Op(OpCallMethod),
+            null, typeof(int?).GetMethod(nameof(Nullable<int>.GetValueOrDefault), new[] { typeof(int) })));
     }
 
     [Fact]
@@ -121,6 +125,8 @@ public class RuleTests
     {
         Assert.Equal(5L, Run(code => code.Token(typeof(long)).Op(OpDeclareLocal)
             .Slot(OpLoadSlotAddress, 0).Int32(5).Op(OpStoreIndirect).Slot(OpLoadSlot, 0)));
+        Assert.Equal(0L, Run(code => code.Token(typeof(long)).Op(OpDeclareLocal).Int64(5).Slot(OpStoreSlot, 0)
+            .Slot(OpLoadSlotAddress, 0).Token(typeof(long)).Op(OpInitObject).Slot(OpLoadSlot, 0)));
     }
 
     [Fact]
