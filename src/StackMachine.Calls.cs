@@ -24,9 +24,9 @@ public partial class StackMachine
 		for (int num = parameters.Length - 1; num >= 0; num--)
 		{
 			StackValue am2 = PopValue();
-			if (am2.IsEmpty())
+			if (am2.IsReference())
 			{
-				// Operands for which IsEmpty holds are remembered so their values can be written
+				// Operands for which IsReference holds are remembered so their values can be written
 				// back after the call, as by-reference arguments.
 				dictionary[num] = am2;
 			}
@@ -52,7 +52,7 @@ public partial class StackMachine
 			// A value-type constructor builds a new boxed instance, and the result is stored back
 			// into the target operand instead of being returned.
 			obj2 = Activator.CreateInstance(a.DeclaringType, array);
-			if (@this != null && @this.IsEmpty())
+			if (@this != null && @this.IsReference())
 			{
 				@this.SetValue(ConvertTo(obj2, a.DeclaringType).GetValue());
 			}
@@ -149,7 +149,7 @@ public partial class StackMachine
 			for (int num5 = num2 - 1; num5 >= 0; num5--)
 			{
 				StackValue am = PopValue();
-				if (am.IsEmpty())
+				if (am.IsReference())
 				{
 					dictionary[num5] = am;
 				}

@@ -50,14 +50,14 @@ public partial class StackMachine
 			case 0x01:
 			case 0x02:
 			case 0x1B:
-				PushValue(new HandleValue2(module.ModuleHandle.ResolveTypeHandle(token)));
+				PushValue(new StructValue(module.ModuleHandle.ResolveTypeHandle(token)));
 				return;
 			case 0x04:
-				PushValue(new HandleValue2(module.ModuleHandle.ResolveFieldHandle(token)));
+				PushValue(new StructValue(module.ModuleHandle.ResolveFieldHandle(token)));
 				return;
 			case 0x06:
 			case 0x2B:
-				PushValue(new HandleValue2(module.ModuleHandle.ResolveMethodHandle(token)));
+				PushValue(new StructValue(module.ModuleHandle.ResolveMethodHandle(token)));
 				return;
 			// A 0x0A token may name either a field or a method, so field resolution is tried first
 			// and any failure falls back to method resolution.
@@ -66,13 +66,13 @@ public partial class StackMachine
 				{
 					ModuleHandle moduleHandle = module.ModuleHandle;
 					RuntimeFieldHandle value = moduleHandle.ResolveFieldHandle(token);
-					PushValue(new HandleValue2(value));
+					PushValue(new StructValue(value));
 				}
 				catch
 				{
 					ModuleHandle moduleHandle = module.ModuleHandle;
 					RuntimeMethodHandle value = moduleHandle.ResolveMethodHandle(token);
-					PushValue(new HandleValue2(value));
+					PushValue(new StructValue(value));
 				}
 				return;
 		}
@@ -253,13 +253,13 @@ public partial class StackMachine
 		HandlerStack.Clear();
 		while (FrameStack.Count != 0)
 		{
-			List<ExecutionContext> clauses = FrameStack.Peek().GetItems();
+			List<HandlerClause> clauses = FrameStack.Peek().GetItems();
 			// After a filter declines, the search goes on with the clause behind it.
 			int next = clauses.IndexOf(CurrentInstruction) + 1;
 			CurrentInstruction = null;
 			for (int i = next; i < clauses.Count; i++)
 			{
-				ExecutionContext clause = clauses[i];
+				HandlerClause clause = clauses[i];
 				byte kind = clause.GetKind();
 				if (kind == ClauseFilter)
 				{
@@ -298,7 +298,7 @@ public partial class StackMachine
 
 		public abstract void SetValue(object value);
 
-		public virtual bool IsEmpty()
+		public virtual bool IsReference()
 		{
 			return false;
 		}
@@ -308,7 +308,7 @@ public partial class StackMachine
 			return GetValue() != null;
 		}
 
-		public virtual ExceptionHandler AsPrimitive()
+		public virtual PrimitiveValue AsPrimitive()
 		{
 			throw new InvalidOperationException();
 		}
@@ -431,9 +431,9 @@ public partial class StackMachine
 	/// Base for primitive stack values: AsPrimitive returns the value itself, and subclasses
 	/// replace TypeCode.Empty with their own code.
 	/// </summary>
-	private abstract class ExceptionHandler : StackValue
+	private abstract class PrimitiveValue : StackValue
 	{
-		public override ExceptionHandler AsPrimitive()
+		public override PrimitiveValue AsPrimitive()
 		{
 			return this;
 		}
@@ -444,7 +444,7 @@ public partial class StackMachine
 		}
 	}
 
-	private sealed partial class Int32Value : ExceptionHandler
+	private sealed partial class Int32Value : PrimitiveValue
 	{
 		private int intValue;
 
@@ -727,7 +727,7 @@ public partial class StackMachine
 		}
 	}
 
-	private sealed partial class Int64Value : ExceptionHandler
+	private sealed partial class Int64Value : PrimitiveValue
 	{
 		private long int64Value;
 

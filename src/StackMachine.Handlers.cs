@@ -276,10 +276,10 @@ public partial class StackMachine
             left.Insert(0, this.FrameStack.Pop());
         foreach (Block block in left)
         {
-            List<ExecutionContext> handlers = block.GetItems();
+            List<HandlerClause> handlers = block.GetItems();
             for (int i = handlers.Count; i > 0; i--)
             {
-                ExecutionContext handler = handlers[i - 1];
+                HandlerClause handler = handlers[i - 1];
                 if (handler.GetKind() == 2)
                     this.JumpStack.Push(handler.GetOffset());
             }
@@ -314,7 +314,7 @@ public partial class StackMachine
             return;
         }
         this.FrameStack.Pop();
-        this.HandlerStack.Push((ExceptionHandler)new ObjectValue(this.pendingException));
+        this.HandlerStack.Push((PrimitiveValue)new ObjectValue(this.pendingException));
         this.ProgramCounter = this.CurrentInstruction.GetOffset();
         this.CurrentInstruction = null;
     }
@@ -382,7 +382,7 @@ public partial class StackMachine
     private unsafe void PushPointerReference()
     {
         Type type = this.ResolveType(this.PopValue().AsInt32());
-        this.PushValue(new PointerOperand(new IntPtr(Pointer.Unbox(this.PopValue().GetValue())), type));
+        this.PushValue(new PointerReference(new IntPtr(Pointer.Unbox(this.PopValue().GetValue())), type));
     }
 
     /// <summary>

@@ -97,9 +97,9 @@ public partial class StackMachine
         for (int i = parameters.Length - 1; i >= 0; i--)
         {
             StackValue value = PopValue();
-            // Empty stack values stand for by-reference slots; their indices are kept so the
+            // Reference values stand for by-reference slots; their indices are kept so the
             // values Invoke leaves in the array can be copied back to them.
-            if (value.IsEmpty())
+            if (value.IsReference())
             {
                 dictionary[i] = value;
             }

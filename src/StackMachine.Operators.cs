@@ -240,7 +240,7 @@ public partial class StackMachine
                 return new DoubleValue(stackValue == null ? Convert.ToDouble(value) : stackValue.AsDouble());
             case TypeCode.String:
                 // A StackValue input becomes its ToString text, not its underlying value.
-                return new HandleValue(stackValue == null ? (string)value : stackValue.ToString());
+                return new StringValue(stackValue == null ? (string)value : stackValue.ToString());
         }
 
         if (type == typeof(IntPtr))
@@ -269,9 +269,9 @@ public partial class StackMachine
         {
             if (stackValue != null)
             {
-                return new HandleValue2(stackValue.GetValue());
+                return new StructValue(stackValue.GetValue());
             }
-            return new HandleValue2(value != null ? value : Activator.CreateInstance(type));
+            return new StructValue(value != null ? value : Activator.CreateInstance(type));
         }
 
         if (type.IsArray)

@@ -3,7 +3,7 @@ using System.Reflection;
 
 public partial class StackMachine {
 #region Classes
-    private sealed partial class SingleValue : ExceptionHandler {
+    private sealed partial class SingleValue : PrimitiveValue {
         private float singleValue;
 
         public SingleValue(float value) {
@@ -141,7 +141,7 @@ public partial class StackMachine {
         }
     }
 
-    private sealed partial class DoubleValue : ExceptionHandler {
+    private sealed partial class DoubleValue : PrimitiveValue {
         private double doubleValue;
 
         public DoubleValue(double value) {
@@ -243,7 +243,7 @@ public partial class StackMachine {
             return new UIntPtr(value);
         }
     }
-    private sealed partial class DoubleValue : ExceptionHandler {
+    private sealed partial class DoubleValue : PrimitiveValue {
         /// <summary>
         /// Every integer cast is checked, so a double outside the target range, or NaN, throws
         /// OverflowException rather than wrapping. The fractional part is dropped toward zero, so
@@ -306,10 +306,10 @@ public partial class StackMachine {
             return new IntPtr(checked((long)this.doubleValue));
         }
     }
-    private sealed partial class HandleValue : ExceptionHandler {
+    private sealed partial class StringValue : PrimitiveValue {
         private string text;
 
-        public HandleValue(string value) {
+        public StringValue(string value) {
             this.text = value;
         }
 
@@ -322,7 +322,7 @@ public partial class StackMachine {
         }
 
         public override StackValue Clone() {
-            return new HandleValue(this.text);
+            return new StringValue(this.text);
         }
 
         public override object GetValue() {
@@ -372,7 +372,7 @@ public partial class StackMachine {
         /// Returns a widened Int32Value, so later arithmetic on small integer types works on int.
         /// For the narrow types AsPrimitive always produces an Int32Value.
         /// </summary>
-        public override ExceptionHandler AsPrimitive() {
+        public override PrimitiveValue AsPrimitive() {
             int num = this.AsInt32();
             return new Int32Value(num);
         }
@@ -432,7 +432,7 @@ public partial class StackMachine {
             this.ushortValue = Convert.ToUInt16(value);
         }
 
-        public override ExceptionHandler AsPrimitive() {
+        public override PrimitiveValue AsPrimitive() {
             int num = this.AsInt32();
             return new Int32Value(num);
         }
@@ -487,7 +487,7 @@ public partial class StackMachine {
             this.boolValue = Convert.ToBoolean(value);
         }
 
-        public override ExceptionHandler AsPrimitive() {
+        public override PrimitiveValue AsPrimitive() {
             int num = this.AsInt32();
             return new Int32Value(num);
         }
@@ -526,7 +526,7 @@ public partial class StackMachine {
             this.charValue = Convert.ToChar(value);
         }
 
-        public override ExceptionHandler AsPrimitive() {
+        public override PrimitiveValue AsPrimitive() {
             int num = this.AsInt32();
             return new Int32Value(num);
         }
@@ -580,7 +580,7 @@ public partial class StackMachine {
             this.byteValue = Convert.ToByte(value);
         }
 
-        public override ExceptionHandler AsPrimitive() {
+        public override PrimitiveValue AsPrimitive() {
             int num = this.AsInt32();
             return new Int32Value(num);
         }
@@ -634,7 +634,7 @@ public partial class StackMachine {
             this.sbyteValue = Convert.ToSByte(value);
         }
 
-        public override ExceptionHandler AsPrimitive() {
+        public override PrimitiveValue AsPrimitive() {
             int num = this.AsInt32();
             return new Int32Value(num);
         }
@@ -690,7 +690,7 @@ public partial class StackMachine {
             this.uintValue = Convert.ToUInt32(value);
         }
 
-        public override ExceptionHandler AsPrimitive() {
+        public override PrimitiveValue AsPrimitive() {
             int num = this.AsInt32();
             return new Int32Value(num);
         }
@@ -754,7 +754,7 @@ public partial class StackMachine {
         /// A 64-bit source widens to Int64Value instead. Values above long.MaxValue wrap to
         /// negative; for example, ulong.MaxValue becomes -1.
         /// </summary>
-        public override ExceptionHandler AsPrimitive() {
+        public override PrimitiveValue AsPrimitive() {
             return new Int64Value(this.AsInt64());
         }
 
@@ -793,7 +793,7 @@ public partial class StackMachine {
             return this.ulongValue;
         }
     }
-    private sealed partial class ObjectValue : ExceptionHandler {
+    private sealed partial class ObjectValue : PrimitiveValue {
         private object objectValue;
 
         public ObjectValue(object value) {
@@ -826,7 +826,7 @@ public partial class StackMachine {
             return obj != null;
         }
     }
-    private sealed partial class PointerValue : ExceptionHandler {
+    private sealed partial class PointerValue : PrimitiveValue {
         private object rawValue;
 
         private Type valueType;
@@ -952,10 +952,10 @@ public partial class StackMachine {
             return this.boxed.ConvertTo(targetType, fromUnsigned);
         }
     }
-    private sealed partial class HandleValue2 : ExceptionHandler {
+    private sealed partial class StructValue : PrimitiveValue {
         private object referenceValue;
 
-        public HandleValue2(object value) {
+        public StructValue(object value) {
             this.referenceValue = value;
         }
 
@@ -965,7 +965,7 @@ public partial class StackMachine {
 
         public override StackValue Clone() {
             object obj = this.referenceValue;
-            return new HandleValue2(obj);
+            return new StructValue(obj);
         }
 
         public override object GetValue() {
@@ -985,7 +985,7 @@ public partial class StackMachine {
             this.referenceValue = value;
         }
     }
-    private sealed class ArrayValue : ExceptionHandler {
+    private sealed class ArrayValue : PrimitiveValue {
         private Array arrayValue;
 
         public ArrayValue(Array value) {
@@ -1018,11 +1018,11 @@ public partial class StackMachine {
         }
     }
     /// <summary>
-    /// IsEmpty is always true for these accessors, whatever they refer to. HasValue reports
+    /// IsReference is always true for these accessors, whatever they refer to. HasValue reports
     /// separately whether a target is present.
     /// </summary>
-    private abstract class AccessorBase : ExceptionHandler {
-        public override bool IsEmpty() {
+    private abstract class AccessorBase : PrimitiveValue {
+        public override bool IsReference() {
             return true;
         }
     }

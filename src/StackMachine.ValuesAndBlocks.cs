@@ -36,7 +36,7 @@ public partial class StackMachine
     }
 
 
-    private sealed class MethodHandleValue : ExceptionHandler
+    private sealed class MethodHandleValue : PrimitiveValue
     {
         private MethodBase method;
 
@@ -54,7 +54,7 @@ public partial class StackMachine
         public override IntPtr AsIntPtr() => method.MethodHandle.GetFunctionPointer();
     }
 
-    private sealed class IntPtrValue : ExceptionHandler
+    private sealed class IntPtrValue : PrimitiveValue
     {
         private IntPtr address;
         private StackValue wrapped;
@@ -119,7 +119,7 @@ public partial class StackMachine
         public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
     }
 
-    private sealed class UIntPtrValue : ExceptionHandler
+    private sealed class UIntPtrValue : PrimitiveValue
     {
         private UIntPtr address;
         private StackValue wrapped;
@@ -185,7 +185,7 @@ public partial class StackMachine
         public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
     }
 
-    private sealed partial class EnumValue : ExceptionHandler
+    private sealed partial class EnumValue : PrimitiveValue
     {
         private Enum enumValue;
         private StackValue wrapped;
@@ -264,12 +264,12 @@ public partial class StackMachine
         public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
     }
 
-    private sealed partial class PointerOperand : AccessorBase
+    private sealed partial class PointerReference : AccessorBase
     {
         private IntPtr address;
         private Type type;
 
-        public PointerOperand(IntPtr address, Type type)
+        public PointerReference(IntPtr address, Type type)
         {
             this.address = address;
             this.type = type;
@@ -278,7 +278,7 @@ public partial class StackMachine
         public override Type GetClrType() => typeof(Pointer);
         public override TypeCode GetTypeCode() => TypeCode.Empty;
 
-        public override StackValue Clone() => new PointerOperand(address, type);
+        public override StackValue Clone() => new PointerReference(address, type);
 
         public override object GetValue()
         {
@@ -387,13 +387,13 @@ public partial class StackMachine
     /// ClauseFault), the handler offset, and for a catch its type token, for a filter the offset of
     /// the filter code.
     /// </summary>
-    private sealed class ExecutionContext
+    private sealed class HandlerClause
     {
         private byte kind;
         private int offset;
         private int length;
 
-        public ExecutionContext(byte kind, int offset, int length)
+        public HandlerClause(byte kind, int offset, int length)
         {
             this.kind = kind;
             this.offset = offset;
@@ -413,20 +413,20 @@ public partial class StackMachine
     {
         private int primary;
         private int secondary;
-        private List<ExecutionContext> items;
+        private List<HandlerClause> items;
 
         public Block(int primary, int secondary)
         {
             this.primary = primary;
             this.secondary = secondary;
-            items = new List<ExecutionContext>();
+            items = new List<HandlerClause>();
         }
 
         public int GetPrimary() => primary;
         public int GetSecondary() => secondary;
-        public List<ExecutionContext> GetItems() => items;
+        public List<HandlerClause> GetItems() => items;
 
-        public void Add(byte kind, int offset, int length) => items.Add(new ExecutionContext(kind, offset, length));
+        public void Add(byte kind, int offset, int length) => items.Add(new HandlerClause(kind, offset, length));
 
         public int CompareTo(Block other)
         {

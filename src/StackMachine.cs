@@ -13,7 +13,7 @@ public partial class StackMachine
 	private readonly long baseAddress;
 	private int ProgramCounter;
 	private Type CurrentType;
-	private Stack<ExceptionHandler> HandlerStack;
+	private Stack<PrimitiveValue> HandlerStack;
 	private static readonly Dictionary<int, object> constantCache;
 	private static readonly Dictionary<MethodBase, DynamicMethod> dynamicMethods;
 	private List<StackValue> VariableSlots;
@@ -21,7 +21,7 @@ public partial class StackMachine
 	private Stack<Block> FrameStack;
 	private Stack<int> JumpStack;
 	private Exception pendingException;
-	private ExecutionContext CurrentInstruction;
+	private HandlerClause CurrentInstruction;
 	private List<IntPtr> allocations;
 
 	// Opcode numbers, the key of each handler in handlers. An instruction is its opcode byte and
@@ -112,7 +112,7 @@ public partial class StackMachine
 	{
 		this.module = module;
 		this.baseAddress = baseAddress;
-		HandlerStack = new Stack<ExceptionHandler>();
+		HandlerStack = new Stack<PrimitiveValue>();
 		VariableSlots = new List<StackValue>();
 		candidates = new List<Block>();
 		FrameStack = new Stack<Block>();
@@ -124,7 +124,7 @@ public partial class StackMachine
 			[OpPushInt64] = () => PushValue(new Int64Value(ReadInt64())),
 			[OpPushSingle] = () => PushValue(new SingleValue(ReadSingle())),
 			[OpPushDouble] = () => PushValue(new DoubleValue(ReadDouble())),
-			[OpPushString] = () => PushValue(new HandleValue(ResolveString(PopValue().AsInt32()))),
+			[OpPushString] = () => PushValue(new StringValue(ResolveString(PopValue().AsInt32()))),
 			[OpPop] = SkipOperand,
 			[OpLoadArguments] = LoadArguments,
 			[OpDeclareLocal] = DeclareLocal,
