@@ -135,7 +135,7 @@ public partial class StackMachine
 	/// Runs a nested bytecode routine at offset a, reading argument and return type tokens there
 	/// and restoring the reader position before the call.
 	/// </summary>
-	private StackValue ReadObject(int a, bool b)
+	private StackValue RunRoutine(int a, bool b)
 	{
 		int savedOffset = ProgramCounter;
 		ProgramCounter = a;

@@ -10,7 +10,7 @@ public partial class StackMachine
 	/// Pops a type token and then the value; the value must be non-null and its runtime type must
 	/// equal the resolved value type exactly, so a subtype or a reference type throws.
 	/// </summary>
-	private void PushConvertedValues()
+	private void Unbox()
 	{
 		Type type = ResolveType(PopValue().AsInt32());
 		StackValue value = PopValue();
@@ -127,7 +127,7 @@ public partial class StackMachine
 		PushValue(value);
 	}
 
-	private void BoxValue()
+	private void IsInstance()
 	{
 		StackValue typeValue = PopValue();
 		Type type = ResolveType(typeValue.AsInt32());
@@ -250,43 +250,43 @@ public partial class StackMachine
 	private void Unwind(Exception ex)
 	{
 		pendingException = ex;
-		HandlerStack.Clear();
-		while (FrameStack.Count != 0)
+		ValueStack.Clear();
+		while (EnteredBlocks.Count != 0)
 		{
-			List<HandlerClause> clauses = FrameStack.Peek().GetItems();
+			List<HandlerClause> clauses = EnteredBlocks.Peek().GetClauses();
 			// After a filter declines, the search goes on with the clause behind it.
-			int next = clauses.IndexOf(CurrentInstruction) + 1;
-			CurrentInstruction = null;
+			int next = clauses.IndexOf(CurrentFilter) + 1;
+			CurrentFilter = null;
 			for (int i = next; i < clauses.Count; i++)
 			{
 				HandlerClause clause = clauses[i];
 				byte kind = clause.GetKind();
 				if (kind == ClauseFilter)
 				{
-					CurrentInstruction = clause;
+					CurrentFilter = clause;
 					PushValue(new ObjectValue(ex));
-					ProgramCounter = clause.GetLength();
+					ProgramCounter = clause.GetTypeTokenOrFilter();
 					return;
 				}
-				if (kind != ClauseCatch || ResolveType(clause.GetLength()).IsInstanceOfType(ex))
+				if (kind != ClauseCatch || ResolveType(clause.GetTypeTokenOrFilter()).IsInstanceOfType(ex))
 				{
-					FrameStack.Pop();
+					EnteredBlocks.Pop();
 					if (kind == ClauseCatch)
 					{
 						PushValue(new ObjectValue(ex));
 					}
-					ProgramCounter = clause.GetOffset();
+					ProgramCounter = clause.GetHandlerOffset();
 					return;
 				}
 			}
-			FrameStack.Pop();
+			EnteredBlocks.Pop();
 		}
 		throw ex;
 	}
 
 	static StackMachine()
 	{
-		constantCache = new Dictionary<int, object>();
+		tokenCache = new Dictionary<int, object>();
 		dynamicMethods = new Dictionary<MethodBase, DynamicMethod>();
 	}
 

@@ -4,24 +4,24 @@ using System.Reflection;
 
 public partial class StackMachine
 {
-    private void PushItemAt()
+    private void LoadSlot()
     {
         // The operand is read as unsigned, so raw -1 becomes slot 65535, not a negative index.
         ushort index = (ushort)this.ReadInt16();
         // The clone keeps later changes to the pushed value out of the argument slot, unlike
-        // PushWrappedItem, which wraps the slot itself.
+        // LoadSlotAddress, which wraps the slot itself.
         StackValue value = this.VariableSlots[index].Clone();
         this.PushValue(value);
     }
 
-    private void PushWrappedItem()
+    private void LoadSlotAddress()
     {
         List<StackValue> list = this.VariableSlots;
         ushort index = (ushort)this.ReadInt16();
         this.PushValue(new ForwardingHolder(list[index]));
     }
 
-    private void ConvertAndAssign()
+    private void StoreSlot()
     {
         StackValue value = this.PopValue();
         StackValue target = this.VariableSlots[(ushort)this.ReadInt16()];
@@ -31,13 +31,13 @@ public partial class StackMachine
         target.SetValue(converted.GetValue());
     }
 
-    private void ReadTypeToken()
+    private void SetConstrainedType()
     {
         StackValue operand = this.PopValue();
-        this.CurrentType = this.ResolveType(operand.AsInt32());
+        this.ConstrainedType = this.ResolveType(operand.AsInt32());
     }
 
-    private void PushMethodFromToken()
+    private void Call()
     {
         MethodBase method = this.ResolveMethod(this.PopValue().AsInt32());
         // A null result pushes nothing, so the stack only grows when the call yields a value.
@@ -47,29 +47,29 @@ public partial class StackMachine
     }
 
     /// <summary>
-    /// A type set by ReadTypeToken applies to this call only and is cleared afterwards. A
+    /// A type set by SetConstrainedType applies to this call only and is cleared afterwards. A
     /// same-named method on that type with equal parameter types replaces the resolved one.
     /// </summary>
-    private void ResolveOverload()
+    private void CallVirtual()
     {
         MethodBase method = this.ResolveMethod(this.PopValue().AsInt32());
-        if (this.CurrentType != null)
+        if (this.ConstrainedType != null)
         {
             ParameterInfo[] parameters = method.GetParameters();
             Type[] types = new Type[parameters.Length];
             for (int i = 0; i < parameters.Length; i++)
                 types[i] = parameters[i].ParameterType;
-            MethodInfo overload = this.CurrentType.GetMethod(method.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.InvokeMethod | BindingFlags.GetProperty | BindingFlags.SetProperty, null, types, null);
+            MethodInfo overload = this.ConstrainedType.GetMethod(method.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.InvokeMethod | BindingFlags.GetProperty | BindingFlags.SetProperty, null, types, null);
             if (overload != null)
                 method = overload;
-            this.CurrentType = null;
+            this.ConstrainedType = null;
         }
         StackValue result = this.InvokeMethod(method, true);
         if (result != null)
             this.PushValue(result);
     }
 
-    private void PushMethodBase()
+    private void CallMethod()
     {
         MethodBase method = this.PopValue().GetValue() as MethodBase;
         if (method == null)
@@ -79,27 +79,27 @@ public partial class StackMachine
             this.PushValue(result);
     }
 
-    private void PushFieldOrMethod()
+    private void CallRoutine()
     {
         StackValue operand = this.PopValue();
-        StackValue result = this.ReadObject(operand.AsInt32(), false);
+        StackValue result = this.RunRoutine(operand.AsInt32(), false);
         if (result == null)
             return;
         this.PushValue(result);
     }
 
-    private void PushMemberReference()
+    private void CallRoutineChecked()
     {
-        StackValue result = this.ReadObject(this.PopValue().AsInt32(), true);
+        StackValue result = this.RunRoutine(this.PopValue().AsInt32(), true);
         if (result != null)
             this.PushValue(result);
     }
 
-    private void PushMethodInfo()
+    private void NewObject()
     {
         StackValue operand = this.PopValue();
         MethodBase method = this.ResolveMethod(operand.AsInt32());
-        StackValue result = this.PrepareCall(method);
+        StackValue result = this.Construct(method);
         if (result != null)
             this.PushValue(result);
     }
@@ -135,26 +135,26 @@ public partial class StackMachine
     }
 
     /// <summary>
-    /// Pops kind, second and first, and pushes the comparison result. This differs from
-    /// PushBoundIndex only in the flag passed to CompareValues.
+    /// Pops the default result, second and first, and pushes the comparison result. This differs
+    /// from CompareUnsigned only in the flag passed to CompareValues.
     /// </summary>
-    private void PushNewIndexedValue()
+    private void Compare()
     {
         StackValue operand = this.PopValue();
-        int kind = operand.AsInt32();
+        int defaultResult = operand.AsInt32();
         StackValue second = this.PopValue();
         StackValue first = this.PopValue();
-        int result = this.CompareValues(first, second, false, kind);
+        int result = this.CompareValues(first, second, false, defaultResult);
         this.PushValue(new Int32Value(result));
     }
 
-    private void PushBoundIndex()
+    private void CompareUnsigned()
     {
         StackValue operand = this.PopValue();
-        int kind = operand.AsInt32();
+        int defaultResult = operand.AsInt32();
         StackValue second = this.PopValue();
         StackValue first = this.PopValue();
-        int result = this.CompareValues(first, second, true, kind);
+        int result = this.CompareValues(first, second, true, defaultResult);
         this.PushValue(new Int32Value(result));
     }
 
@@ -215,7 +215,7 @@ public partial class StackMachine
         this.PushValue(new ArrayElement(array, index.AsInt32()));
     }
 
-    private void PushMethodRef()
+    private void LoadFunction()
     {
         StackValue operand = this.PopValue();
         MethodBase method = this.ResolveMethod(operand.AsInt32());
@@ -227,7 +227,7 @@ public partial class StackMachine
     /// base types and stops at the declaring type; if no override has this method as its base
     /// definition, the resolved method is used unchanged.
     /// </summary>
-    private void ResolveCalledMethod()
+    private void LoadVirtualFunction()
     {
         MethodBase method = this.ResolveMethod(this.PopValue().AsInt32());
         object instance = this.PopValue().GetValue();
@@ -250,51 +250,51 @@ public partial class StackMachine
         this.PushValue(new MethodHandleValue(method));
     }
 
-    private void ReadIndex()
+    private void Jump()
     {
         StackValue operand = this.PopValue();
         this.ProgramCounter = operand.AsInt32();
     }
 
-    private void SkipOperand()
+    private void DiscardValue()
     {
         this.PopValue();
     }
 
     /// <summary>
-    /// Pops the destination index, then the target offset. Each control frame whose secondary
-    /// offset lies below the target is left, and its kind-2 handler offsets are pushed in reverse,
-    /// outermost frame first, so the innermost frame's first handler is popped and run first and
+    /// Pops the destination offset, then the target offset. Each entered block whose try end lies
+    /// below the target is left, and its finally handler offsets are pushed in reverse, outermost
+    /// block first, so the innermost block's first handler is popped and run first and
     /// the destination runs last.
     /// </summary>
-    private void UnwindStack()
+    private void Leave()
     {
         this.JumpStack.Push(this.PopValue().AsInt32());
         int target = this.PopValue().AsInt32();
-        List<Block> left = new List<Block>();
-        while (this.FrameStack.Count != 0 && target > this.FrameStack.Peek().GetSecondary())
-            left.Insert(0, this.FrameStack.Pop());
-        foreach (Block block in left)
+        List<Block> leftBlocks = new List<Block>();
+        while (this.EnteredBlocks.Count != 0 && target > this.EnteredBlocks.Peek().GetTryEnd())
+            leftBlocks.Insert(0, this.EnteredBlocks.Pop());
+        foreach (Block block in leftBlocks)
         {
-            List<HandlerClause> handlers = block.GetItems();
-            for (int i = handlers.Count; i > 0; i--)
+            List<HandlerClause> clauses = block.GetClauses();
+            for (int i = clauses.Count; i > 0; i--)
             {
-                HandlerClause handler = handlers[i - 1];
-                if (handler.GetKind() == 2)
-                    this.JumpStack.Push(handler.GetOffset());
+                HandlerClause clause = clauses[i - 1];
+                if (clause.GetKind() == ClauseFinally)
+                    this.JumpStack.Push(clause.GetHandlerOffset());
             }
         }
-        // Leaving by a jump drops any pending exception and pending results before resuming at the
-        // top of the index stack.
+        // Leaving by a jump drops any pending exception and the value stack before resuming at the
+        // top of the jump stack.
         this.pendingException = null;
-        this.HandlerStack.Clear();
+        this.ValueStack.Clear();
         this.ProgramCounter = this.JumpStack.Pop();
     }
 
-    private void RethrowOrReturn()
+    private void EndFinally()
     {
         // When a handler ends, a pending exception keeps propagating; otherwise execution resumes
-        // at the next queued index, which is either another handler or the jump destination.
+        // at the next queued offset, which is either another handler or the jump destination.
         if (this.pendingException != null)
         {
             this.Unwind(this.pendingException);
@@ -303,23 +303,23 @@ public partial class StackMachine
         this.ProgramCounter = this.JumpStack.Pop();
     }
 
-    private void HandleCatch()
+    private void EndFilter()
     {
         // A zero filter result hands the exception on to the next handler. Any other value accepts
-        // it: the frame is popped, the exception is queued as a result and execution continues at
-        // the current frame's offset.
+        // it: the block is popped, the exception is pushed and execution continues at the filter
+        // clause's handler offset.
         if (this.PopValue().AsInt32() == 0)
         {
             this.Unwind(this.pendingException);
             return;
         }
-        this.FrameStack.Pop();
-        this.HandlerStack.Push((PrimitiveValue)new ObjectValue(this.pendingException));
-        this.ProgramCounter = this.CurrentInstruction.GetOffset();
-        this.CurrentInstruction = null;
+        this.EnteredBlocks.Pop();
+        this.ValueStack.Push((PrimitiveValue)new ObjectValue(this.pendingException));
+        this.ProgramCounter = this.CurrentFilter.GetHandlerOffset();
+        this.CurrentFilter = null;
     }
 
-    private void CastAndBox()
+    private void Box()
     {
         Type type = this.ResolveType(this.PopValue().AsInt32());
         StackValue value = this.PopValue();
@@ -354,15 +354,15 @@ public partial class StackMachine
 
     /// <summary>
     /// Pops a try start offset and enters every declared block that starts there. Candidates keep
-    /// the outer block first, so the innermost one ends on top of the frame stack.
+    /// the outer block first, so the innermost one ends on top of EnteredBlocks.
     /// </summary>
     private void EnterTry()
     {
         int start = this.PopValue().AsInt32();
-        foreach (Block block in this.candidates)
+        foreach (Block block in this.declaredBlocks)
         {
-            if (block.GetPrimary() == start)
-                this.FrameStack.Push(block);
+            if (block.GetTryStart() == start)
+                this.EnteredBlocks.Push(block);
         }
     }
 

@@ -9,17 +9,17 @@ public partial class StackMachine
         object value;
         // The lookup and the add happen under one lock, so two threads cannot both add the same
         // token.
-        lock (StackMachine.constantCache)
+        lock (StackMachine.tokenCache)
         {
             string result;
-            if (StackMachine.constantCache.TryGetValue(e, out value))
+            if (StackMachine.tokenCache.TryGetValue(e, out value))
             {
                 result = (string)value;
             }
             else
             {
                 string text = this.module.ResolveString(e);
-                StackMachine.constantCache.Add(e, text);
+                StackMachine.tokenCache.Add(e, text);
                 result = text;
             }
             return result;
@@ -30,9 +30,9 @@ public partial class StackMachine
     {
         object obj;
         Type result;
-        lock (StackMachine.constantCache)
+        lock (StackMachine.tokenCache)
         {
-            bool flag = StackMachine.constantCache.TryGetValue(e, out obj);
+            bool flag = StackMachine.tokenCache.TryGetValue(e, out obj);
             if (flag)
             {
                 result = (Type)obj;
@@ -40,7 +40,7 @@ public partial class StackMachine
             else
             {
                 Type type = this.module.ResolveType(e);
-                StackMachine.constantCache.Add(e, type);
+                StackMachine.tokenCache.Add(e, type);
                 result = type;
             }
         }
@@ -51,16 +51,16 @@ public partial class StackMachine
     {
         object obj;
         MethodBase methodBase;
-        lock (StackMachine.constantCache)
+        lock (StackMachine.tokenCache)
         {
-            if (StackMachine.constantCache.TryGetValue(e, out obj))
+            if (StackMachine.tokenCache.TryGetValue(e, out obj))
             {
                 methodBase = (MethodBase)obj;
             }
             else
             {
                 MethodBase methodBase2 = this.module.ResolveMethod(e);
-                StackMachine.constantCache.Add(e, methodBase2);
+                StackMachine.tokenCache.Add(e, methodBase2);
                 methodBase = methodBase2;
             }
         }
@@ -71,23 +71,23 @@ public partial class StackMachine
     {
         object obj;
         FieldInfo fieldInfo;
-        lock (StackMachine.constantCache)
+        lock (StackMachine.tokenCache)
         {
-            if (StackMachine.constantCache.TryGetValue(e, out obj))
+            if (StackMachine.tokenCache.TryGetValue(e, out obj))
             {
                 fieldInfo = (FieldInfo)obj;
             }
             else
             {
                 FieldInfo fieldInfo2 = this.module.ResolveField(e);
-                StackMachine.constantCache.Add(e, fieldInfo2);
+                StackMachine.tokenCache.Add(e, fieldInfo2);
                 fieldInfo = fieldInfo2;
             }
         }
         return fieldInfo;
     }
 
-    private StackValue PrepareCall(MethodBase e)
+    private StackValue Construct(MethodBase e)
     {
         ParameterInfo[] parameters = e.GetParameters();
         Dictionary<int, StackValue> dictionary = new Dictionary<int, StackValue>();

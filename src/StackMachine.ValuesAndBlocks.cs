@@ -390,53 +390,53 @@ public partial class StackMachine
     private sealed class HandlerClause
     {
         private byte kind;
-        private int offset;
-        private int length;
+        private int handlerOffset;
+        private int typeTokenOrFilter;
 
-        public HandlerClause(byte kind, int offset, int length)
+        public HandlerClause(byte kind, int handlerOffset, int typeTokenOrFilter)
         {
             this.kind = kind;
-            this.offset = offset;
-            this.length = length;
+            this.handlerOffset = handlerOffset;
+            this.typeTokenOrFilter = typeTokenOrFilter;
         }
 
         public byte GetKind() => kind;
-        public int GetOffset() => offset;
-        public int GetLength() => length;
+        public int GetHandlerOffset() => handlerOffset;
+        public int GetTypeTokenOrFilter() => typeTokenOrFilter;
     }
 
     /// <summary>
-    /// A protected region from offset primary to offset secondary, with its handler clauses in the
-    /// order they were declared.
+    /// A protected region from offset tryStart to offset tryEnd, with its handler clauses in the order
+    /// they were declared.
     /// </summary>
     private sealed partial class Block
     {
-        private int primary;
-        private int secondary;
-        private List<HandlerClause> items;
+        private int tryStart;
+        private int tryEnd;
+        private List<HandlerClause> clauses;
 
-        public Block(int primary, int secondary)
+        public Block(int tryStart, int tryEnd)
         {
-            this.primary = primary;
-            this.secondary = secondary;
-            items = new List<HandlerClause>();
+            this.tryStart = tryStart;
+            this.tryEnd = tryEnd;
+            clauses = new List<HandlerClause>();
         }
 
-        public int GetPrimary() => primary;
-        public int GetSecondary() => secondary;
-        public List<HandlerClause> GetItems() => items;
+        public int GetTryStart() => tryStart;
+        public int GetTryEnd() => tryEnd;
+        public List<HandlerClause> GetClauses() => clauses;
 
-        public void Add(byte kind, int offset, int length) => items.Add(new HandlerClause(kind, offset, length));
+        public void Add(byte kind, int handlerOffset, int typeTokenOrFilter) => clauses.Add(new HandlerClause(kind, handlerOffset, typeTokenOrFilter));
 
         public int CompareTo(Block other)
         {
             // A null argument sorts before any instance.
             if (other == null) return 1;
-            int result = primary.CompareTo(other.GetPrimary());
-            // Secondary keys are compared in reverse (other against this), so within one primary
-            // value a larger secondary sorts first. For example (5,9) comes before (5,2), while
+            int result = tryStart.CompareTo(other.GetTryStart());
+            // Try ends are compared in reverse (other against this), so within one try start
+            // a later try end sorts first. For example (5,9) comes before (5,2), while
             // (4,9) still comes before (5,2).
-            if (result == 0) result = other.GetSecondary().CompareTo(secondary);
+            if (result == 0) result = other.GetTryEnd().CompareTo(tryEnd);
             return result;
         }
     }

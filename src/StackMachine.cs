@@ -12,16 +12,16 @@ public partial class StackMachine
 	private readonly Module module;
 	private readonly long baseAddress;
 	private int ProgramCounter;
-	private Type CurrentType;
-	private Stack<PrimitiveValue> HandlerStack;
-	private static readonly Dictionary<int, object> constantCache;
+	private Type ConstrainedType;
+	private Stack<PrimitiveValue> ValueStack;
+	private static readonly Dictionary<int, object> tokenCache;
 	private static readonly Dictionary<MethodBase, DynamicMethod> dynamicMethods;
 	private List<StackValue> VariableSlots;
-	private List<Block> candidates;
-	private Stack<Block> FrameStack;
+	private List<Block> declaredBlocks;
+	private Stack<Block> EnteredBlocks;
 	private Stack<int> JumpStack;
 	private Exception pendingException;
-	private HandlerClause CurrentInstruction;
+	private HandlerClause CurrentFilter;
 	private List<IntPtr> allocations;
 
 	// Opcode numbers, the key of each handler in handlers. An instruction is its opcode byte and
@@ -112,10 +112,10 @@ public partial class StackMachine
 	{
 		this.module = module;
 		this.baseAddress = baseAddress;
-		HandlerStack = new Stack<PrimitiveValue>();
+		ValueStack = new Stack<PrimitiveValue>();
 		VariableSlots = new List<StackValue>();
-		candidates = new List<Block>();
-		FrameStack = new Stack<Block>();
+		declaredBlocks = new List<Block>();
+		EnteredBlocks = new Stack<Block>();
 		JumpStack = new Stack<int>();
 		allocations = new List<IntPtr>();
 		handlers = new Dictionary<uint, OpcodeHandler>
@@ -125,16 +125,16 @@ public partial class StackMachine
 			[OpPushSingle] = () => PushValue(new SingleValue(ReadSingle())),
 			[OpPushDouble] = () => PushValue(new DoubleValue(ReadDouble())),
 			[OpPushString] = () => PushValue(new StringValue(ResolveString(PopValue().AsInt32()))),
-			[OpPop] = SkipOperand,
+			[OpPop] = DiscardValue,
 			[OpLoadArguments] = LoadArguments,
 			[OpDeclareLocal] = DeclareLocal,
-			[OpLoadSlot] = PushItemAt,
-			[OpLoadSlotAddress] = PushWrappedItem,
-			[OpStoreSlot] = ConvertAndAssign,
+			[OpLoadSlot] = LoadSlot,
+			[OpLoadSlotAddress] = LoadSlotAddress,
+			[OpStoreSlot] = StoreSlot,
 			[OpLoadInt32FromMemory] = LoadInt32FromMemory,
-			[OpAdd] = () => Binary((left, right) => ApplyBinaryOperator(left, right, false, false)),
-			[OpAddChecked] = () => Binary((left, right) => ApplyBinaryOperator(left, right, true, false)),
-			[OpAddCheckedUnsigned] = () => Binary((left, right) => ApplyBinaryOperator(left, right, true, true)),
+			[OpAdd] = () => Binary((left, right) => Add(left, right, false, false)),
+			[OpAddChecked] = () => Binary((left, right) => Add(left, right, true, false)),
+			[OpAddCheckedUnsigned] = () => Binary((left, right) => Add(left, right, true, true)),
 			[OpSub] = () => Binary((left, right) => Subtract(left, right, false, false)),
 			[OpSubChecked] = () => Binary((left, right) => Subtract(left, right, true, false)),
 			[OpSubCheckedUnsigned] = () => Binary((left, right) => Subtract(left, right, true, true)),
@@ -153,35 +153,35 @@ public partial class StackMachine
 			[OpShrUnsigned] = () => Binary((value, shift) => ShiftRight(value, shift, true)),
 			[OpNeg] = () => PushValue(Negate(PopValue())),
 			[OpNot] = () => PushValue(BitwiseNot(PopValue())),
-			[OpCompare] = PushNewIndexedValue,
-			[OpCompareUnsigned] = PushBoundIndex,
+			[OpCompare] = Compare,
+			[OpCompareUnsigned] = CompareUnsigned,
 			[OpConvert] = ConvertOperand,
 			[OpConvertChecked] = () => ConvertChecked(false),
 			[OpConvertCheckedUnsigned] = () => ConvertChecked(true),
 			[OpCheckFinite] = CheckFiniteDouble,
-			[OpJump] = ReadIndex,
-			[OpLeave] = UnwindStack,
-			[OpEndFinally] = RethrowOrReturn,
-			[OpEndFilter] = HandleCatch,
+			[OpJump] = Jump,
+			[OpLeave] = Leave,
+			[OpEndFinally] = EndFinally,
+			[OpEndFilter] = EndFilter,
 			[OpThrow] = ThrowObject,
 			[OpRethrow] = RethrowPending,
-			[OpDeclareClause] = DispatchInstruction,
+			[OpDeclareClause] = DeclareClause,
 			[OpEnterTry] = EnterTry,
 			[OpCastClass] = CheckCast,
-			[OpIsInstance] = BoxValue,
-			[OpBox] = CastAndBox,
-			[OpUnbox] = PushConvertedValues,
+			[OpIsInstance] = IsInstance,
+			[OpBox] = Box,
+			[OpUnbox] = Unbox,
 			[OpInitObject] = InitializeValueType,
 			[OpLoadToken] = ResolveToken,
-			[OpConstrained] = ReadTypeToken,
-			[OpCall] = PushMethodFromToken,
-			[OpCallVirtual] = ResolveOverload,
-			[OpCallMethod] = PushMethodBase,
-			[OpCallRoutine] = PushFieldOrMethod,
-			[OpCallRoutineChecked] = PushMemberReference,
-			[OpNewObject] = PushMethodInfo,
-			[OpLoadFunction] = PushMethodRef,
-			[OpLoadVirtualFunction] = ResolveCalledMethod,
+			[OpConstrained] = SetConstrainedType,
+			[OpCall] = Call,
+			[OpCallVirtual] = CallVirtual,
+			[OpCallMethod] = CallMethod,
+			[OpCallRoutine] = CallRoutine,
+			[OpCallRoutineChecked] = CallRoutineChecked,
+			[OpNewObject] = NewObject,
+			[OpLoadFunction] = LoadFunction,
+			[OpLoadVirtualFunction] = LoadVirtualFunction,
 			[OpNewArray] = CreateArrayValue,
 			[OpStoreElement] = StoreArrayElement,
 			[OpLoadElement] = LoadArrayElement,
@@ -200,17 +200,17 @@ public partial class StackMachine
 	/// </summary>
 	private void PushValue(StackValue value)
 	{
-		this.HandlerStack.Push(value.AsPrimitive());
+		this.ValueStack.Push(value.AsPrimitive());
 	}
 
 	private StackValue PopValue()
 	{
-		return this.HandlerStack.Pop();
+		return this.ValueStack.Pop();
 	}
 
 	private StackValue PeekValue()
 	{
-		return this.HandlerStack.Peek();
+		return this.ValueStack.Peek();
 	}
 
 	/// <summary>
@@ -268,23 +268,24 @@ public partial class StackMachine
 	}
 
 	/// <summary>
-	/// Each instruction is a fixed 17-byte record: one opcode byte and four 32-bit fields. The
-	/// reads must stay in this order because each advances ProgramCounter.
+	/// A clause is a kind byte and four 32-bit fields: try start, try end, handler offset, and the
+	/// catch type token or filter offset. The reads must stay in this order because each advances
+	/// ProgramCounter.
 	/// </summary>
-	private void DispatchInstruction()
+	private void DeclareClause()
 	{
-		byte opcode = this.ReadByte();
-		int primary = this.ReadInt32();
-		int secondary = this.ReadInt32();
-		int first = this.ReadInt32();
-		int second = this.ReadInt32();
+		byte kind = this.ReadByte();
+		int tryStart = this.ReadInt32();
+		int tryEnd = this.ReadInt32();
+		int handlerOffset = this.ReadInt32();
+		int typeTokenOrFilter = this.ReadInt32();
 		Block block = null;
-		// Blocks are found by matching both primary and secondary; a linear scan keeps the first
+		// Blocks are found by matching both try start and try end; a linear scan keeps the first
 		// match.
-		for (int i = 0; i < this.candidates.Count; i++)
+		for (int i = 0; i < this.declaredBlocks.Count; i++)
 		{
-			Block candidate = this.candidates[i];
-			if (candidate.GetPrimary() == primary && candidate.GetSecondary() == secondary)
+			Block candidate = this.declaredBlocks[i];
+			if (candidate.GetTryStart() == tryStart && candidate.GetTryEnd() == tryEnd)
 			{
 				block = candidate;
 				break;
@@ -293,26 +294,26 @@ public partial class StackMachine
 		if (block == null)
 		{
 			// A new block goes before the first existing block it compares less than, so
-			// candidates stays ordered by Block.CompareTo; equal-ranking blocks keep arrival
+			// declaredBlocks stays ordered by Block.CompareTo; equal-ranking blocks keep arrival
 			// order.
-			block = new Block(primary, secondary);
+			block = new Block(tryStart, tryEnd);
 			bool inserted = false;
-			for (int j = 0; j < this.candidates.Count; j++)
+			for (int j = 0; j < this.declaredBlocks.Count; j++)
 			{
-				Block other = this.candidates[j];
+				Block other = this.declaredBlocks[j];
 				if (block.CompareTo(other) < 0)
 				{
-					this.candidates.Insert(j, block);
+					this.declaredBlocks.Insert(j, block);
 					inserted = true;
 					break;
 				}
 			}
 			if (!inserted)
 			{
-				this.candidates.Add(block);
+				this.declaredBlocks.Add(block);
 			}
 		}
-		block.Add(opcode, first, second);
+		block.Add(kind, handlerOffset, typeTokenOrFilter);
 	}
 
 	/// <summary>
@@ -368,7 +369,7 @@ public partial class StackMachine
 	/// UInt32 and UInt64 codes carry a pointer operand. Any code outside the handled cases throws
 	/// InvalidOperationException.
 	/// </summary>
-	private unsafe StackValue ApplyBinaryOperator(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
+	private unsafe StackValue Add(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
 	{
 		TypeCode typeCode = this.GetPromotedTypeCode(left, right);
 		switch (typeCode)
