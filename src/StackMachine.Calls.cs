@@ -10,30 +10,30 @@ using System.Reflection.Emit;
 public partial class StackMachine
 {
 	/// <summary>
-	/// Calls a reflected method or constructor with arguments popped from the operand stack. When b
-	/// is true a null target throws instead of being called.
+	/// Calls a reflected method or constructor with arguments popped from the value stack. When
+	/// isVirtualCall is true a null target throws instead of being called.
 	/// </summary>
-	private StackValue InvokeMethod(MethodBase a, bool b)
+	private StackValue InvokeMethod(MethodBase method, bool isVirtualCall)
 	{
-		MethodInfo mi = a as MethodInfo;
-		ParameterInfo[] parameters = a.GetParameters();
-		Dictionary<int, StackValue> dictionary = new Dictionary<int, StackValue>();
-		object[] array = new object[parameters.Length];
+		MethodInfo methodInfo = method as MethodInfo;
+		ParameterInfo[] parameters = method.GetParameters();
+		Dictionary<int, StackValue> references = new Dictionary<int, StackValue>();
+		object[] arguments = new object[parameters.Length];
 		// Arguments are popped last-first, so the loop fills the array from the end to keep
 		// declaration order.
-		for (int num = parameters.Length - 1; num >= 0; num--)
+		for (int i = parameters.Length - 1; i >= 0; i--)
 		{
-			StackValue am2 = PopValue();
-			if (am2.IsReference())
+			StackValue argument = PopValue();
+			if (argument.IsReference())
 			{
 				// Operands for which IsReference holds are remembered so their values can be written
 				// back after the call, as by-reference arguments.
-				dictionary[num] = am2;
+				references[i] = argument;
 			}
-			array[num] = ConvertTo(am2, parameters[num].ParameterType).GetValue();
+			arguments[i] = ConvertTo(argument, parameters[i].ParameterType).GetValue();
 		}
 		StackValue @this;
-		if (!a.IsStatic)
+		if (!method.IsStatic)
 		{
 			@this = PopValue();
 		}
@@ -41,152 +41,150 @@ public partial class StackMachine
 		{
 			@this = null;
 		}
-		object obj2 = @this == null ? null : @this.GetValue();
-		if (b && obj2 == null)
+		object target = @this == null ? null : @this.GetValue();
+		if (isVirtualCall && target == null)
 		{
 			throw new NullReferenceException();
 		}
 		object result = null;
-		if (a.IsConstructor && a.DeclaringType.IsValueType)
+		if (method.IsConstructor && method.DeclaringType.IsValueType)
 		{
 			// A value-type constructor builds a new boxed instance, and the result is stored back
 			// into the target operand instead of being returned.
-			obj2 = Activator.CreateInstance(a.DeclaringType, array);
+			target = Activator.CreateInstance(method.DeclaringType, arguments);
 			if (@this != null && @this.IsReference())
 			{
-				@this.SetValue(ConvertTo(obj2, a.DeclaringType).GetValue());
+				@this.SetValue(ConvertTo(target, method.DeclaringType).GetValue());
 			}
 		}
-		else if (!TryGetNullableValue(a, obj2, ref result, array))
+		else if (!TryGetNullableValue(method, target, ref result, arguments))
 		{
-			// A virtual, non-final method reached with b false is called non-virtually through an
-			// emitted stub, because MethodBase.Invoke always dispatches virtually.
-			if (!b && a.IsVirtual && !a.IsFinal)
+			// A virtual, non-final method reached with isVirtualCall false is called non-virtually
+			// through an emitted stub, because MethodBase.Invoke always dispatches virtually.
+			if (!isVirtualCall && method.IsVirtual && !method.IsFinal)
 			{
-				object[] array2 = new object[parameters.Length + 1];
-				array2[0] = obj2;
+				object[] stubArguments = new object[parameters.Length + 1];
+				stubArguments[0] = target;
 				for (int i = 0; i < parameters.Length; i++)
 				{
-					array2[i + 1] = array[i];
+					stubArguments[i + 1] = arguments[i];
 				}
 				DynamicMethod dynamicMethod;
 				lock (dynamicMethods)
 				{
-					if (!dynamicMethods.TryGetValue(a, out dynamicMethod))
+					if (!dynamicMethods.TryGetValue(method, out dynamicMethod))
 					{
-						Type[] array3 = new Type[array2.Length];
-						array3[0] = a.DeclaringType;
-						for (int num3 = 0; num3 < parameters.Length; num3++)
+						Type[] stubParameterTypes = new Type[stubArguments.Length];
+						stubParameterTypes[0] = method.DeclaringType;
+						for (int i = 0; i < parameters.Length; i++)
 						{
-							array3[num3 + 1] = parameters[num3].ParameterType;
+							stubParameterTypes[i + 1] = parameters[i].ParameterType;
 						}
-						string text = "";
 						Type returnType;
-						if (mi != null && mi.ReturnType != typeof(void))
+						if (methodInfo != null && methodInfo.ReturnType != typeof(void))
 						{
-							returnType = mi.ReturnType;
+							returnType = methodInfo.ReturnType;
 						}
 						else
 						{
 							returnType = null;
 						}
-						dynamicMethod = new DynamicMethod(text, returnType, array3, typeof(StackMachine).Module, true);
+						dynamicMethod = new DynamicMethod("", returnType, stubParameterTypes, typeof(StackMachine).Module, true);
 						ILGenerator iLGenerator = dynamicMethod.GetILGenerator();
 						// The loads follow the method alone, since the stub is cached for it: a value
 						// type's this goes by address, and a by-reference parameter is an address
-						// already, so the callee writes through to array2 for write-back.
-						iLGenerator.Emit(a.DeclaringType.IsValueType ? OpCodes.Ldarga : OpCodes.Ldarg, (short)0);
-						for (int num3 = 1; num3 < array3.Length; num3++)
+						// already, so the callee writes through to stubArguments for write-back.
+						iLGenerator.Emit(method.DeclaringType.IsValueType ? OpCodes.Ldarga : OpCodes.Ldarg, (short)0);
+						for (int i = 1; i < stubParameterTypes.Length; i++)
 						{
-							iLGenerator.Emit(OpCodes.Ldarg, (short)num3);
+							iLGenerator.Emit(OpCodes.Ldarg, (short)i);
 						}
-						iLGenerator.Emit(OpCodes.Call, mi);
+						iLGenerator.Emit(OpCodes.Call, methodInfo);
 						iLGenerator.Emit(OpCodes.Ret);
-						dynamicMethods[a] = dynamicMethod;
+						dynamicMethods[method] = dynamicMethod;
 					}
 				}
-				result = dynamicMethod.Invoke(null, array2);
-				foreach (KeyValuePair<int, StackValue> keyValuePair in dictionary)
+				result = dynamicMethod.Invoke(null, stubArguments);
+				foreach (KeyValuePair<int, StackValue> reference in references)
 				{
-					keyValuePair.Value.SetValue(array2[keyValuePair.Key + 1]);
+					reference.Value.SetValue(stubArguments[reference.Key + 1]);
 				}
 				// Cleared so the general write-back below does not overwrite these operands with
-				// the unchanged values in array.
-				dictionary.Clear();
+				// the unchanged values in arguments.
+				references.Clear();
 			}
 			else
 			{
-				result = a.Invoke(obj2, array);
+				result = method.Invoke(target, arguments);
 			}
 		}
-		foreach (KeyValuePair<int, StackValue> current in dictionary)
+		foreach (KeyValuePair<int, StackValue> reference in references)
 		{
-			current.Value.SetValue(array[current.Key]);
+			reference.Value.SetValue(arguments[reference.Key]);
 		}
-		if (mi == null || mi.ReturnType == typeof(void))
+		if (methodInfo == null || methodInfo.ReturnType == typeof(void))
 		{
 			return null;
 		}
-		object result3 = result;
-		return ConvertTo(result3, mi.ReturnType);
+		return ConvertTo(result, methodInfo.ReturnType);
 	}
 
 	/// <summary>
-	/// Runs a nested bytecode routine at offset a, reading argument and return type tokens there
-	/// and restoring the reader position before the call.
+	/// Runs a nested bytecode routine at offset, reading argument and return type tokens there
+	/// and restoring the reader position before the call. With checkFirstArgument a null first
+	/// argument throws.
 	/// </summary>
-	private StackValue RunRoutine(int a, bool b)
+	private StackValue RunRoutine(int offset, bool checkFirstArgument)
 	{
 		int savedOffset = ProgramCounter;
-		ProgramCounter = a;
-		short num = ReadInt16();
-		ushort num2 = (ushort)num;
-		Dictionary<int, StackValue> dictionary = new Dictionary<int, StackValue>();
-		object[] result = null;
-		if (num2 > 0)
+		ProgramCounter = offset;
+		ushort count = (ushort)ReadInt16();
+		Dictionary<int, StackValue> references = new Dictionary<int, StackValue>();
+		object[] arguments = null;
+		if (count > 0)
 		{
-			result = new object[(int)num2];
-			for (int num5 = num2 - 1; num5 >= 0; num5--)
+			arguments = new object[count];
+			for (int i = count - 1; i >= 0; i--)
 			{
-				StackValue am = PopValue();
-				if (am.IsReference())
+				StackValue argument = PopValue();
+				if (argument.IsReference())
 				{
-					dictionary[num5] = am;
+					references[i] = argument;
 				}
-				result[num5] = ConvertTo(am, ResolveType(ReadInt32())).GetValue();
+				arguments[i] = ConvertTo(argument, ResolveType(ReadInt32())).GetValue();
 			}
 		}
 		int returnTypeToken = ReadInt32();
-		a = ProgramCounter;
+		offset = ProgramCounter;
 		ProgramCounter = savedOffset;
-		if (b && (result == null || result[0] == null))
+		if (checkFirstArgument && (arguments == null || arguments[0] == null))
 		{
 			throw new NullReferenceException();
 		}
-		object valueType = new StackMachine(module, baseAddress).Invoke(result, a);
-		foreach (KeyValuePair<int, StackValue> pair in dictionary)
+		object returnValue = new StackMachine(module, baseAddress).Invoke(arguments, offset);
+		foreach (KeyValuePair<int, StackValue> reference in references)
 		{
-			pair.Value.SetValue(result[pair.Key]);
+			reference.Value.SetValue(arguments[reference.Key]);
 		}
 		if (returnTypeToken != 0)
 		{
 			Type type = ResolveType(returnTypeToken);
 			if (type != typeof(void))
 			{
-				return ConvertTo(valueType, type);
+				return ConvertTo(returnValue, type);
 			}
 		}
 		return null;
 	}
 
-	private bool IsInstanceOf(object a, Type b)
+	private bool IsInstanceOf(object value, Type type)
 	{
-		if (a == null)
+		if (value == null)
 		{
 			// A null value is treated as fitting any type.
 			return true;
 		}
-		Type type = a.GetType();
-		return type == b || b.IsAssignableFrom(type);
+		Type valueType = value.GetType();
+		return valueType == type || type.IsAssignableFrom(valueType);
 	}
 }

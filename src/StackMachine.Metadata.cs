@@ -4,7 +4,7 @@ using System.Reflection;
 
 public partial class StackMachine
 {
-    private string ResolveString(int e)
+    private string ResolveString(int token)
     {
         object value;
         // The lookup and the add happen under one lock, so two threads cannot both add the same
@@ -12,86 +12,85 @@ public partial class StackMachine
         lock (StackMachine.tokenCache)
         {
             string result;
-            if (StackMachine.tokenCache.TryGetValue(e, out value))
+            if (StackMachine.tokenCache.TryGetValue(token, out value))
             {
                 result = (string)value;
             }
             else
             {
-                string text = this.module.ResolveString(e);
-                StackMachine.tokenCache.Add(e, text);
+                string text = this.module.ResolveString(token);
+                StackMachine.tokenCache.Add(token, text);
                 result = text;
             }
             return result;
         }
     }
 
-    private Type ResolveType(int e)
+    private Type ResolveType(int token)
     {
-        object obj;
+        object value;
         Type result;
         lock (StackMachine.tokenCache)
         {
-            bool flag = StackMachine.tokenCache.TryGetValue(e, out obj);
-            if (flag)
+            if (StackMachine.tokenCache.TryGetValue(token, out value))
             {
-                result = (Type)obj;
+                result = (Type)value;
             }
             else
             {
-                Type type = this.module.ResolveType(e);
-                StackMachine.tokenCache.Add(e, type);
+                Type type = this.module.ResolveType(token);
+                StackMachine.tokenCache.Add(token, type);
                 result = type;
             }
         }
         return result;
     }
 
-    private MethodBase ResolveMethod(int e)
+    private MethodBase ResolveMethod(int token)
     {
-        object obj;
-        MethodBase methodBase;
+        object value;
+        MethodBase result;
         lock (StackMachine.tokenCache)
         {
-            if (StackMachine.tokenCache.TryGetValue(e, out obj))
+            if (StackMachine.tokenCache.TryGetValue(token, out value))
             {
-                methodBase = (MethodBase)obj;
+                result = (MethodBase)value;
             }
             else
             {
-                MethodBase methodBase2 = this.module.ResolveMethod(e);
-                StackMachine.tokenCache.Add(e, methodBase2);
-                methodBase = methodBase2;
+                MethodBase method = this.module.ResolveMethod(token);
+                StackMachine.tokenCache.Add(token, method);
+                result = method;
             }
         }
-        return methodBase;
+        return result;
     }
 
-    private FieldInfo ResolveField(int e)
+    private FieldInfo ResolveField(int token)
     {
-        object obj;
-        FieldInfo fieldInfo;
+        object value;
+        FieldInfo result;
         lock (StackMachine.tokenCache)
         {
-            if (StackMachine.tokenCache.TryGetValue(e, out obj))
+            if (StackMachine.tokenCache.TryGetValue(token, out value))
             {
-                fieldInfo = (FieldInfo)obj;
+                result = (FieldInfo)value;
             }
             else
             {
-                FieldInfo fieldInfo2 = this.module.ResolveField(e);
-                StackMachine.tokenCache.Add(e, fieldInfo2);
-                fieldInfo = fieldInfo2;
+                FieldInfo field = this.module.ResolveField(token);
+                StackMachine.tokenCache.Add(token, field);
+                result = field;
             }
         }
-        return fieldInfo;
+        return result;
     }
 
-    private StackValue Construct(MethodBase e)
+    private StackValue Construct(MethodBase constructor)
     {
-        ParameterInfo[] parameters = e.GetParameters();
-        Dictionary<int, StackValue> dictionary = new Dictionary<int, StackValue>();
-        object[] array = new object[parameters.Length];
+        ParameterInfo[] parameters = constructor.GetParameters();
+        Dictionary<int, StackValue> references = new Dictionary<int, StackValue>();
+        object[] arguments = new object[parameters.Length];
         // Arguments are popped last to first because the final argument sits on top of the stack,
         // so index i always receives the parameter it was pushed for.
         for (int i = parameters.Length - 1; i >= 0; i--)
@@ -101,28 +100,28 @@ public partial class StackMachine
             // values Invoke leaves in the array can be copied back to them.
             if (value.IsReference())
             {
-                dictionary[i] = value;
+                references[i] = value;
             }
-            array[i] = this.ConvertTo(value, parameters[i].ParameterType).GetValue();
+            arguments[i] = this.ConvertTo(value, parameters[i].ParameterType).GetValue();
         }
-        ConstructorInfo constructorInfo = (ConstructorInfo)e;
-        object obj = constructorInfo.Invoke(array);
+        object instance = ((ConstructorInfo)constructor).Invoke(arguments);
         // This runs only after Invoke, because the constructor writes by-reference results into
         // the same argument array.
-        foreach (KeyValuePair<int, StackValue> keyValuePair in dictionary)
+        foreach (KeyValuePair<int, StackValue> reference in references)
         {
-            keyValuePair.Value.SetValue(array[keyValuePair.Key]);
+            reference.Value.SetValue(arguments[reference.Key]);
         }
-        return this.ConvertTo(obj, e.DeclaringType);
+        return this.ConvertTo(instance, constructor.DeclaringType);
     }
 
     /// <summary>
-    /// Returns true only when e is HasValue, Value or GetValueOrDefault on a Nullable&lt;T&gt;; p
-    /// then holds the result. A boxed Nullable with no value arrives as a null reference in m.
+    /// Returns true only when method is HasValue, Value or GetValueOrDefault on a
+    /// Nullable&lt;T&gt;; result then holds its result. A boxed Nullable with no value arrives as a
+    /// null reference in instance.
     /// </summary>
-    private bool TryGetNullableValue(MethodBase e, object m, ref object p, object[] s)
+    private bool TryGetNullableValue(MethodBase method, object instance, ref object result, object[] arguments)
     {
-        Type declaringType = e.DeclaringType;
+        Type declaringType = method.DeclaringType;
         if (declaringType == null)
         {
             return false;
@@ -135,32 +134,32 @@ public partial class StackMachine
         {
             return false;
         }
-        if (string.Equals(e.Name, "get_HasValue", StringComparison.Ordinal))
+        if (string.Equals(method.Name, "get_HasValue", StringComparison.Ordinal))
         {
-            p = m != null;
+            result = instance != null;
             return true;
         }
-        if (string.Equals(e.Name, "get_Value", StringComparison.Ordinal))
+        if (string.Equals(method.Name, "get_Value", StringComparison.Ordinal))
         {
-            if (m == null)
+            if (instance == null)
             {
                 // Matches Nullable.Value, which throws when there is no value.
                 throw new InvalidOperationException();
             }
-            p = m;
+            result = instance;
             return true;
         }
-        if (!e.Name.Equals("GetValueOrDefault", StringComparison.Ordinal))
+        if (!method.Name.Equals("GetValueOrDefault", StringComparison.Ordinal))
         {
             return false;
         }
-        if (m == null)
+        if (instance == null)
         {
             // For a null receiver, the overload's fallback argument, or else a new instance of the
             // underlying type, stands in for its default, for example 0 for int.
-            m = s.Length > 0 ? s[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(e.DeclaringType));
+            instance = arguments.Length > 0 ? arguments[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
         }
-        p = m;
+        result = instance;
         return true;
     }
 }
