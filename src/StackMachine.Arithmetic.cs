@@ -82,8 +82,8 @@ public partial class StackMachine
 			PointerValue pointer = left.GetTypeCode() != commonType ? (PointerValue)right : (PointerValue)left;
 			IntPtr address = new IntPtr(offset);
 			// Pointer.Box takes a raw void*, which is why this method is unsafe.
-			object boxed = Pointer.Box(address.ToPointer(), pointer.GetStoredType());
-			return new PointerValue(boxed, pointer.GetStoredType());
+			object boxed = Pointer.Box(address.ToPointer(), pointer.GetPointerType());
+			return new PointerValue(boxed, pointer.GetPointerType());
 		}
 		case TypeCode.UInt64:
 		{
@@ -102,8 +102,8 @@ public partial class StackMachine
 			}
 			PointerValue pointer = left.GetTypeCode() != commonType ? (PointerValue)right : (PointerValue)left;
 			IntPtr address = new IntPtr(offset);
-			object boxed = Pointer.Box(address.ToPointer(), pointer.GetStoredType());
-			return new PointerValue(boxed, pointer.GetStoredType());
+			object boxed = Pointer.Box(address.ToPointer(), pointer.GetPointerType());
+			return new PointerValue(boxed, pointer.GetPointerType());
 		}
 		default:
 			throw new InvalidOperationException();

@@ -30,12 +30,10 @@ public partial class StackMachine
 
 	private void LoadInt32FromMemory()
 	{
-		long address = baseAddress;
-		StackValue value = PopValue();
-		uint offset = value.AsUInt32();
+		uint offset = PopValue().AsUInt32();
 		// The offset is read as unsigned, so a negative stack value becomes a large positive
 		// offset from baseAddress.
-		PushValue(new Int32Value(Marshal.ReadInt32(new IntPtr(address + offset))));
+		PushValue(new Int32Value(Marshal.ReadInt32(new IntPtr(baseAddress + offset))));
 	}
 
 	private void ResolveToken()
@@ -64,15 +62,11 @@ public partial class StackMachine
 			case 0x0A:
 				try
 				{
-					ModuleHandle moduleHandle = module.ModuleHandle;
-					RuntimeFieldHandle value = moduleHandle.ResolveFieldHandle(token);
-					PushValue(new StructValue(value));
+					PushValue(new StructValue(module.ModuleHandle.ResolveFieldHandle(token)));
 				}
 				catch
 				{
-					ModuleHandle moduleHandle = module.ModuleHandle;
-					RuntimeMethodHandle value = moduleHandle.ResolveMethodHandle(token);
-					PushValue(new StructValue(value));
+					PushValue(new StructValue(module.ModuleHandle.ResolveMethodHandle(token)));
 				}
 				return;
 		}
@@ -83,9 +77,7 @@ public partial class StackMachine
 
 	private void ThrowObject()
 	{
-		StackValue value = PopValue();
-		object obj = value.GetValue();
-		Exception ex = obj as Exception;
+		Exception ex = PopValue().GetValue() as Exception;
 		// Values that are not exceptions, including null, throw ArgumentException instead of being
 		// thrown.
 		if (ex == null)
@@ -129,8 +121,7 @@ public partial class StackMachine
 
 	private void IsInstance()
 	{
-		StackValue typeValue = PopValue();
-		Type type = ResolveType(typeValue.AsInt32());
+		Type type = ResolveType(PopValue().AsInt32());
 		StackValue value = PopValue();
 
 		// A value that is not an instance of the type becomes a null object value instead of
@@ -173,28 +164,17 @@ public partial class StackMachine
 		// Every block is recorded so FreeAllocations can release it when Invoke finishes; the
 		// pushed pointer is only valid until then.
 		IntPtr value = Marshal.AllocHGlobal(size.AsIntPtr());
-		List<IntPtr> list = allocations;
-		list.Add(value);
+		allocations.Add(value);
 
 		void* pointer = value.ToPointer();
-		ObjectValue constant = new ObjectValue(Pointer.Box(pointer, typeof(void*)));
-		PushValue(constant);
+		PushValue(new ObjectValue(Pointer.Box(pointer, typeof(void*))));
 	}
 
 	private void FreeAllocations()
 	{
-		List<IntPtr>.Enumerator enumerator = allocations.GetEnumerator();
-
-		try
+		foreach (IntPtr allocation in allocations)
 		{
-			while (enumerator.MoveNext())
-			{
-				Marshal.FreeHGlobal(enumerator.Current);
-			}
-		}
-		finally
-		{
-			((IDisposable)enumerator).Dispose();
+			Marshal.FreeHGlobal(allocation);
 		}
 		allocations.Clear();
 	}
@@ -203,8 +183,7 @@ public partial class StackMachine
 	{
 		ProgramCounter = programCounter;
 		object returnValue;
-		ArrayValue constant = new ArrayValue(arguments);
-		PushValue(constant);
+		PushValue(new ArrayValue(arguments));
 
 		try
 		{
@@ -229,8 +208,7 @@ public partial class StackMachine
 				}
 			}
 
-			StackValue value = PopValue();
-			returnValue = value.GetValue();
+			returnValue = PopValue().GetValue();
 		}
 		finally
 		{

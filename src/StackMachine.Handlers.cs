@@ -8,7 +8,7 @@ public partial class StackMachine
     {
         // The operand is read as unsigned, so raw -1 becomes slot 65535, not a negative index.
         ushort index = (ushort)this.ReadInt16();
-        // The clone keeps later changes to the pushed value out of the argument slot, unlike
+        // The clone keeps later changes to the pushed value out of the slot, unlike
         // LoadSlotAddress, which wraps the slot itself.
         StackValue value = this.VariableSlots[index].Clone();
         this.PushValue(value);
@@ -16,9 +16,8 @@ public partial class StackMachine
 
     private void LoadSlotAddress()
     {
-        List<StackValue> list = this.VariableSlots;
         ushort index = (ushort)this.ReadInt16();
-        this.PushValue(new ForwardingHolder(list[index]));
+        this.PushValue(new ForwardingHolder(this.VariableSlots[index]));
     }
 
     private void StoreSlot()
@@ -314,7 +313,7 @@ public partial class StackMachine
             return;
         }
         this.EnteredBlocks.Pop();
-        this.ValueStack.Push((PrimitiveValue)new ObjectValue(this.pendingException));
+        this.ValueStack.Push(new ObjectValue(this.pendingException));
         this.ProgramCounter = this.CurrentFilter.GetHandlerOffset();
         this.CurrentFilter = null;
     }

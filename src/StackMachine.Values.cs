@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 
 public partial class StackMachine {
-#region Classes
     private sealed partial class SingleValue : PrimitiveValue {
         private float singleValue;
 
@@ -251,12 +250,10 @@ public partial class StackMachine {
         /// ArgumentException.
         /// </summary>
         public override object ConvertTo(Type targetType, bool fromUnsigned) {
-            Type type = targetType;
             // IntPtr and UIntPtr are tested before the TypeCode switch because Type.GetTypeCode
             // reports them as TypeCode.Object, so the switch would never reach them.
-            if (type != typeof(IntPtr)) {
-                Type type2 = targetType;
-                if (type2 != typeof(UIntPtr)) {
+            if (targetType != typeof(IntPtr)) {
+                if (targetType != typeof(UIntPtr)) {
                     switch (Type.GetTypeCode(targetType)) {
                         case TypeCode.SByte:
                             if (!fromUnsigned) {
@@ -373,8 +370,7 @@ public partial class StackMachine {
         /// For the narrow types AsPrimitive always produces an Int32Value.
         /// </summary>
         public override PrimitiveValue AsPrimitive() {
-            int num = this.AsInt32();
-            return new Int32Value(num);
+            return new Int32Value(this.AsInt32());
         }
 
         /// <summary>
@@ -382,13 +378,11 @@ public partial class StackMachine {
         /// and -1 gives 65535 as ushort.
         /// </summary>
         public override sbyte AsSByte() {
-            short num = this.shortValue;
-            return (sbyte)num;
+            return (sbyte)this.shortValue;
         }
 
         public override byte AsByte() {
-            short num = this.shortValue;
-            return (byte)num;
+            return (byte)this.shortValue;
         }
 
         public override short AsInt16() {
@@ -419,13 +413,11 @@ public partial class StackMachine {
         }
 
         public override StackValue Clone() {
-            ushort num = this.ushortValue;
-            return new UInt16Value(num);
+            return new UInt16Value(this.ushortValue);
         }
 
         public override object GetValue() {
-            ushort num = this.ushortValue;
-            return num;
+            return this.ushortValue;
         }
 
         public override void SetValue(object value) {
@@ -433,23 +425,19 @@ public partial class StackMachine {
         }
 
         public override PrimitiveValue AsPrimitive() {
-            int num = this.AsInt32();
-            return new Int32Value(num);
+            return new Int32Value(this.AsInt32());
         }
 
         public override sbyte AsSByte() {
-            ushort num = this.ushortValue;
-            return (sbyte)num;
+            return (sbyte)this.ushortValue;
         }
 
         public override byte AsByte() {
-            ushort num = this.ushortValue;
-            return (byte)num;
+            return (byte)this.ushortValue;
         }
 
         public override short AsInt16() {
-            ushort num = this.ushortValue;
-            return (short)num;
+            return (short)this.ushortValue;
         }
 
         public override ushort AsUInt16() {
@@ -488,8 +476,7 @@ public partial class StackMachine {
         }
 
         public override PrimitiveValue AsPrimitive() {
-            int num = this.AsInt32();
-            return new Int32Value(num);
+            return new Int32Value(this.AsInt32());
         }
 
         /// <summary>
@@ -514,8 +501,7 @@ public partial class StackMachine {
         }
 
         public override StackValue Clone() {
-            char c = this.charValue;
-            return new CharValue(c);
+            return new CharValue(this.charValue);
         }
 
         public override object GetValue() {
@@ -527,18 +513,15 @@ public partial class StackMachine {
         }
 
         public override PrimitiveValue AsPrimitive() {
-            int num = this.AsInt32();
-            return new Int32Value(num);
+            return new Int32Value(this.AsInt32());
         }
 
         public override sbyte AsSByte() {
-            char c = this.charValue;
-            return (sbyte)c;
+            return (sbyte)this.charValue;
         }
 
         public override byte AsByte() {
-            char c = this.charValue;
-            return (byte)c;
+            return (byte)this.charValue;
         }
 
         public override short AsInt16() {
@@ -581,13 +564,11 @@ public partial class StackMachine {
         }
 
         public override PrimitiveValue AsPrimitive() {
-            int num = this.AsInt32();
-            return new Int32Value(num);
+            return new Int32Value(this.AsInt32());
         }
 
         public override sbyte AsSByte() {
-            byte b = this.byteValue;
-            return (sbyte)b;
+            return (sbyte)this.byteValue;
         }
 
         public override byte AsByte() {
@@ -626,8 +607,7 @@ public partial class StackMachine {
         }
 
         public override object GetValue() {
-            sbyte b = this.sbyteValue;
-            return b;
+            return this.sbyteValue;
         }
 
         public override void SetValue(object value) {
@@ -635,8 +615,7 @@ public partial class StackMachine {
         }
 
         public override PrimitiveValue AsPrimitive() {
-            int num = this.AsInt32();
-            return new Int32Value(num);
+            return new Int32Value(this.AsInt32());
         }
 
         public override sbyte AsSByte() {
@@ -644,8 +623,7 @@ public partial class StackMachine {
         }
 
         public override byte AsByte() {
-            sbyte b = this.sbyteValue;
-            return (byte)b;
+            return (byte)this.sbyteValue;
         }
 
         public override short AsInt16() {
@@ -653,8 +631,7 @@ public partial class StackMachine {
         }
 
         public override ushort AsUInt16() {
-            sbyte b = this.sbyteValue;
-            return (ushort)b;
+            return (ushort)this.sbyteValue;
         }
 
         public override int AsInt32() {
@@ -682,8 +659,7 @@ public partial class StackMachine {
         }
 
         public override object GetValue() {
-            uint num = this.uintValue;
-            return num;
+            return this.uintValue;
         }
 
         public override void SetValue(object value) {
@@ -691,36 +667,30 @@ public partial class StackMachine {
         }
 
         public override PrimitiveValue AsPrimitive() {
-            int num = this.AsInt32();
-            return new Int32Value(num);
+            return new Int32Value(this.AsInt32());
         }
 
         public override sbyte AsSByte() {
-            uint num = this.uintValue;
-            return (sbyte)num;
+            return (sbyte)this.uintValue;
         }
 
         public override byte AsByte() {
-            uint num = this.uintValue;
-            return (byte)num;
+            return (byte)this.uintValue;
         }
 
         public override short AsInt16() {
-            uint num = this.uintValue;
-            return (short)num;
+            return (short)this.uintValue;
         }
 
         public override ushort AsUInt16() {
-            uint num = this.uintValue;
-            return (ushort)num;
+            return (ushort)this.uintValue;
         }
 
         /// <summary>
         /// Values above int.MaxValue wrap to negative; for example, 4294967295 becomes -1.
         /// </summary>
         public override int AsInt32() {
-            uint num = this.uintValue;
-            return (int)num;
+            return (int)this.uintValue;
         }
 
         public override uint AsUInt32() {
@@ -759,8 +729,7 @@ public partial class StackMachine {
         }
 
         public override sbyte AsSByte() {
-            ulong num = this.ulongValue;
-            return (sbyte)num;
+            return (sbyte)this.ulongValue;
         }
 
         public override byte AsByte() {
@@ -768,8 +737,7 @@ public partial class StackMachine {
         }
 
         public override short AsInt16() {
-            ulong num = this.ulongValue;
-            return (short)num;
+            return (short)this.ulongValue;
         }
 
         public override ushort AsUInt16() {
@@ -777,8 +745,7 @@ public partial class StackMachine {
         }
 
         public override int AsInt32() {
-            ulong num = this.ulongValue;
-            return (int)num;
+            return (int)this.ulongValue;
         }
 
         public override uint AsUInt32() {
@@ -809,8 +776,7 @@ public partial class StackMachine {
         }
 
         public override StackValue Clone() {
-            object obj = this.objectValue;
-            return new ObjectValue(obj);
+            return new ObjectValue(this.objectValue);
         }
 
         public override object GetValue() {
@@ -822,19 +788,18 @@ public partial class StackMachine {
         }
 
         public override bool HasValue() {
-            object obj = this.objectValue;
-            return obj != null;
+            return this.objectValue != null;
         }
     }
     private sealed partial class PointerValue : PrimitiveValue {
         private object rawValue;
 
-        private Type valueType;
+        private Type pointerType;
 
-        private StackValue boxed;
+        private StackValue wrapped;
 
         public PointerValue(object value, Type type) {
-            this.valueType = type;
+            this.pointerType = type;
             this.SetValue(value);
         }
 
@@ -842,22 +807,20 @@ public partial class StackMachine {
         /// Turns a boxed pointer into a plain integer holder whose width matches the process, so
         /// all numeric conversions can be delegated to it. A null pointer becomes zero.
         /// </summary>
-        private static unsafe StackValue FromPointer(object value) {
+        private static unsafe StackValue WrapPointer(object value) {
             IntPtr intPtr = ((value != null) ? new IntPtr(Pointer.Unbox(value)) : IntPtr.Zero);
             if (IntPtr.Size == 4) {
-                int num = intPtr.ToInt32();
-                return new Int32Value(num);
+                return new Int32Value(intPtr.ToInt32());
             }
-            long num2 = intPtr.ToInt64();
-            return new Int64Value(num2);
+            return new Int64Value(intPtr.ToInt64());
         }
 
         public override Type GetClrType() {
             return typeof(object);
         }
 
-        public Type GetStoredType() {
-            return this.valueType;
+        public Type GetPointerType() {
+            return this.pointerType;
         }
 
         /// <summary>
@@ -872,8 +835,7 @@ public partial class StackMachine {
         }
 
         public override StackValue Clone() {
-            object obj = this.rawValue;
-            return new PointerValue(obj, this.valueType);
+            return new PointerValue(this.rawValue, this.pointerType);
         }
 
         public override object GetValue() {
@@ -881,82 +843,81 @@ public partial class StackMachine {
         }
 
         /// <summary>
-        /// The integer view in boxed is rebuilt on every write. The To* methods and ConvertTo
+        /// The integer view in wrapped is rebuilt on every write. The To* methods and ConvertTo
         /// depend on it, so it must never fall out of step with rawValue.
         /// </summary>
         public override void SetValue(object value) {
             this.rawValue = value;
             // On a 32-bit process the pointer is held as a signed Int32Value. Addresses at or
             // above 2^31 therefore read back as negative through AsInt32 and AsInt64.
-            this.boxed = StackMachine.PointerValue.FromPointer(value);
+            this.wrapped = WrapPointer(value);
         }
 
         public override bool HasValue() {
-            object obj = this.rawValue;
-            return obj != null;
+            return this.rawValue != null;
         }
 
         /// <summary>
-        /// These conversions read boxed, which only SetValue assigns here, so they rely on SetValue
-        /// having run first.
+        /// These conversions read wrapped, which only SetValue assigns here, so they rely on
+        /// SetValue having run first.
         /// </summary>
         public override sbyte AsSByte() {
-            return this.boxed.AsSByte();
+            return this.wrapped.AsSByte();
         }
 
         public override short AsInt16() {
-            return this.boxed.AsInt16();
+            return this.wrapped.AsInt16();
         }
 
         public override int AsInt32() {
-            return this.boxed.AsInt32();
+            return this.wrapped.AsInt32();
         }
 
         public override long AsInt64() {
-            return this.boxed.AsInt64();
+            return this.wrapped.AsInt64();
         }
 
         public override byte AsByte() {
-            return this.boxed.AsByte();
+            return this.wrapped.AsByte();
         }
 
         public override ushort AsUInt16() {
-            return this.boxed.AsUInt16();
+            return this.wrapped.AsUInt16();
         }
 
         public override uint AsUInt32() {
-            return this.boxed.AsUInt32();
+            return this.wrapped.AsUInt32();
         }
 
         public override ulong AsUInt64() {
-            return this.boxed.AsUInt64();
+            return this.wrapped.AsUInt64();
         }
 
         public override float AsSingle() {
-            return this.boxed.AsSingle();
+            return this.wrapped.AsSingle();
         }
 
         public override double AsDouble() {
-            return this.boxed.AsDouble();
+            return this.wrapped.AsDouble();
         }
 
         public override IntPtr AsIntPtr() {
-            return this.boxed.AsIntPtr();
+            return this.wrapped.AsIntPtr();
         }
 
         public override UIntPtr AsUIntPtr() {
-            return this.boxed.AsUIntPtr();
+            return this.wrapped.AsUIntPtr();
         }
 
         public override object ConvertTo(Type targetType, bool fromUnsigned) {
-            return this.boxed.ConvertTo(targetType, fromUnsigned);
+            return this.wrapped.ConvertTo(targetType, fromUnsigned);
         }
     }
     private sealed partial class StructValue : PrimitiveValue {
-        private object referenceValue;
+        private object structValue;
 
         public StructValue(object value) {
-            this.referenceValue = value;
+            this.structValue = value;
         }
 
         public override Type GetClrType() {
@@ -964,12 +925,11 @@ public partial class StackMachine {
         }
 
         public override StackValue Clone() {
-            object obj = this.referenceValue;
-            return new StructValue(obj);
+            return new StructValue(this.structValue);
         }
 
         public override object GetValue() {
-            return this.referenceValue;
+            return this.structValue;
         }
 
         /// <summary>
@@ -982,7 +942,7 @@ public partial class StackMachine {
                     throw new ArgumentException();
                 }
             }
-            this.referenceValue = value;
+            this.structValue = value;
         }
     }
     private sealed class ArrayValue : PrimitiveValue {
@@ -997,8 +957,7 @@ public partial class StackMachine {
         }
 
         public override StackValue Clone() {
-            Array array = this.arrayValue;
-            return new ArrayValue(array);
+            return new ArrayValue(this.arrayValue);
         }
 
         public override object GetValue() {
@@ -1079,8 +1038,7 @@ public partial class StackMachine {
         /// the same slots.
         /// </summary>
         public override StackValue Clone() {
-            StackValue operand = this.first;
-            return new PairBox(operand, this.second);
+            return new PairBox(this.first, this.second);
         }
 
         public override object GetValue() {
@@ -1099,8 +1057,7 @@ public partial class StackMachine {
         }
 
         public override bool HasValue() {
-            StackValue operand = this.first;
-            return operand != null;
+            return this.first != null;
         }
     }
     private sealed partial class FieldHolder : AccessorBase {
@@ -1118,8 +1075,7 @@ public partial class StackMachine {
         }
 
         public override StackValue Clone() {
-            FieldInfo fieldInfo = this.field;
-            return new FieldHolder(fieldInfo, this.target);
+            return new FieldHolder(this.field, this.target);
         }
 
         /// <summary>
@@ -1128,7 +1084,5 @@ public partial class StackMachine {
         public override object GetValue() {
             return this.field.GetValue(this.target);
         }
-
-    #endregion
     }
 }

@@ -116,7 +116,7 @@ public partial class StackMachine
         public override IntPtr AsIntPtr() => address;
         public override UIntPtr AsUIntPtr() => wrapped.AsUIntPtr();
 
-        public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
+        public override object ConvertTo(Type targetType, bool unsignedSource) => wrapped.ConvertTo(targetType, unsignedSource);
     }
 
     private sealed class UIntPtrValue : PrimitiveValue
@@ -182,7 +182,7 @@ public partial class StackMachine
         /// </summary>
         public override UIntPtr AsUIntPtr() => address;
 
-        public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
+        public override object ConvertTo(Type targetType, bool unsignedSource) => wrapped.ConvertTo(targetType, unsignedSource);
     }
 
     private sealed partial class EnumValue : PrimitiveValue
@@ -261,7 +261,7 @@ public partial class StackMachine
             return new UIntPtr(ptr);
         }
 
-        public override object ConvertTo(Type targetType, bool mustCastAll) => wrapped.ConvertTo(targetType, mustCastAll);
+        public override object ConvertTo(Type targetType, bool unsignedSource) => wrapped.ConvertTo(targetType, unsignedSource);
     }
 
     private sealed partial class PointerReference : AccessorBase

@@ -219,7 +219,7 @@ public partial class StackMachine
 	/// </summary>
 	private byte ReadByte()
 	{
-		IntPtr intPtr = new IntPtr(this.baseAddress + (long)this.ProgramCounter);
+		IntPtr intPtr = new IntPtr(this.baseAddress + this.ProgramCounter);
 		byte result = Marshal.ReadByte(intPtr);
 		this.ProgramCounter += 1;
 		return result;
@@ -227,7 +227,7 @@ public partial class StackMachine
 
 	private short ReadInt16()
 	{
-		IntPtr intPtr = new IntPtr(this.baseAddress + (long)this.ProgramCounter);
+		IntPtr intPtr = new IntPtr(this.baseAddress + this.ProgramCounter);
 		short result = Marshal.ReadInt16(intPtr);
 		this.ProgramCounter += 2;
 		return result;
@@ -235,7 +235,7 @@ public partial class StackMachine
 
 	private int ReadInt32()
 	{
-		IntPtr intPtr = new IntPtr(this.baseAddress + (long)this.ProgramCounter);
+		IntPtr intPtr = new IntPtr(this.baseAddress + this.ProgramCounter);
 		int result = Marshal.ReadInt32(intPtr);
 		this.ProgramCounter += 4;
 		return result;
@@ -243,7 +243,7 @@ public partial class StackMachine
 
 	private long ReadInt64()
 	{
-		IntPtr intPtr = new IntPtr(this.baseAddress + (long)this.ProgramCounter);
+		IntPtr intPtr = new IntPtr(this.baseAddress + this.ProgramCounter);
 		long result = Marshal.ReadInt64(intPtr);
 		this.ProgramCounter += 8;
 		return result;
@@ -455,8 +455,8 @@ public partial class StackMachine
 			// address changes.
 			IntPtr intPtr = new IntPtr(address);
 			void* target = intPtr.ToPointer();
-			object boxed = Pointer.Box(target, pointer.GetStoredType());
-			return new PointerValue(boxed, pointer.GetStoredType());
+			object boxed = Pointer.Box(target, pointer.GetPointerType());
+			return new PointerValue(boxed, pointer.GetPointerType());
 		}
 		case TypeCode.Int64:
 		{
@@ -533,8 +533,8 @@ public partial class StackMachine
 			}
 			IntPtr intPtr = new IntPtr(address);
 			void* target = intPtr.ToPointer();
-			object boxed = Pointer.Box(target, pointer.GetStoredType());
-			return new PointerValue(boxed, pointer.GetStoredType());
+			object boxed = Pointer.Box(target, pointer.GetPointerType());
+			return new PointerValue(boxed, pointer.GetPointerType());
 		}
 		case TypeCode.Single:
 		{
