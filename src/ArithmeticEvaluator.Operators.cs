@@ -16,9 +16,9 @@ public partial class ArithmeticEvaluator
         switch (this.ResolveCommonType(left, right))
         {
             case TypeCode.Int32:
-                return new ArithmeticEvaluator.Int32Holder(left.ToInt322() | right.ToInt322());
+                return new ArithmeticEvaluator.Int32Holder(left.ToInt32() | right.ToInt32());
             case TypeCode.Int64:
-                return new ArithmeticEvaluator.Int64Holder(left.ToInt642() | right.ToInt642());
+                return new ArithmeticEvaluator.Int64Holder(left.ToInt64() | right.ToInt64());
             case TypeCode.Single:
                 return new ArithmeticEvaluator.FloatValue(System.IntPtr.Size != 4 ? 0f : float.NaN);
             case TypeCode.Double:
@@ -33,9 +33,9 @@ public partial class ArithmeticEvaluator
         switch (this.ResolveCommonType(left, right))
         {
             case TypeCode.Int32:
-                return new ArithmeticEvaluator.Int32Holder(left.ToInt322() & right.ToInt322());
+                return new ArithmeticEvaluator.Int32Holder(left.ToInt32() & right.ToInt32());
             case TypeCode.Int64:
-                return new ArithmeticEvaluator.Int64Holder(left.ToInt642() & right.ToInt642());
+                return new ArithmeticEvaluator.Int64Holder(left.ToInt64() & right.ToInt64());
             case TypeCode.Single:
                 return new ArithmeticEvaluator.FloatValue(System.IntPtr.Size != 4 ? 0f : float.NaN);
             case TypeCode.Double:
@@ -81,14 +81,14 @@ public partial class ArithmeticEvaluator
             if (unsigned)
                 result = left.ToUInt64().CompareTo(right.ToUInt64());
             else
-                result = left.ToInt642().CompareTo(right.ToInt642());
+                result = left.ToInt64().CompareTo(right.ToInt64());
         }
         else if (leftType == TypeCode.Int32 || rightType == TypeCode.Int32)
         {
             if (unsigned)
                 result = left.ToUInt32().CompareTo(right.ToUInt32());
             else
-                result = left.ToInt322().CompareTo(right.ToInt322());
+                result = left.ToInt32().CompareTo(right.ToInt32());
         }
         if (result < 0)
             return -1;
@@ -100,31 +100,31 @@ public partial class ArithmeticEvaluator
     /// <summary>
     /// Only Int32 and Int64 have a complement; other types throw.
     /// </summary>
-    private ArithmeticEvaluator.Operand Complement(ArithmeticEvaluator.Operand e)
+    private ArithmeticEvaluator.Operand Complement(ArithmeticEvaluator.Operand value)
     {
-        switch (e.GetTypeCode())
+        switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new ArithmeticEvaluator.Int32Holder(~e.ToInt322());
+                return new ArithmeticEvaluator.Int32Holder(~value.ToInt32());
             case TypeCode.Int64:
-                return new ArithmeticEvaluator.Int64Holder(~e.ToInt642());
+                return new ArithmeticEvaluator.Int64Holder(~value.ToInt64());
             default:
                 throw new System.InvalidOperationException();
         }
     }
 
-    private ArithmeticEvaluator.Operand Negate(ArithmeticEvaluator.Operand e)
+    private ArithmeticEvaluator.Operand Negate(ArithmeticEvaluator.Operand value)
     {
-        switch (e.GetTypeCode())
+        switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new ArithmeticEvaluator.Int32Holder(-e.ToInt322());
+                return new ArithmeticEvaluator.Int32Holder(-value.ToInt32());
             case TypeCode.Int64:
-                return new ArithmeticEvaluator.Int64Holder(-e.ToInt642());
+                return new ArithmeticEvaluator.Int64Holder(-value.ToInt64());
             case TypeCode.Single:
-                return new ArithmeticEvaluator.FloatValue(-e.ToSingle());
+                return new ArithmeticEvaluator.FloatValue(-value.ToSingle());
             case TypeCode.Double:
-                return new ArithmeticEvaluator.DoubleValue(-e.ToDouble());
+                return new ArithmeticEvaluator.DoubleValue(-value.ToDouble());
             default:
                 throw new System.InvalidOperationException();
         }
@@ -142,12 +142,12 @@ public partial class ArithmeticEvaluator
                 // A logical shift fills with zeros, so -8 shifted right by 1 gives 0x7FFFFFFC, not
                 // -4.
                 if (unsigned)
-                    return new ArithmeticEvaluator.Int32Holder((int) (left.ToUInt32() >> (right.ToInt322() & 31)));
-                return new ArithmeticEvaluator.Int32Holder(left.ToInt322() >> (right.ToInt322() & 31));
+                    return new ArithmeticEvaluator.Int32Holder((int) (left.ToUInt32() >> (right.ToInt32() & 31)));
+                return new ArithmeticEvaluator.Int32Holder(left.ToInt32() >> (right.ToInt32() & 31));
             case TypeCode.Int64:
                 if (unsigned)
-                    return new ArithmeticEvaluator.Int64Holder((long) (left.ToUInt64() >> (right.ToInt322() & 63)));
-                return new ArithmeticEvaluator.Int64Holder(left.ToInt642() >> (right.ToInt322() & 63));
+                    return new ArithmeticEvaluator.Int64Holder((long) (left.ToUInt64() >> (right.ToInt32() & 63)));
+                return new ArithmeticEvaluator.Int64Holder(left.ToInt64() >> (right.ToInt32() & 63));
             default:
                 throw new System.InvalidOperationException();
         }
@@ -158,9 +158,9 @@ public partial class ArithmeticEvaluator
         switch (left.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new ArithmeticEvaluator.Int32Holder(left.ToInt322() << (right.ToInt322() & 31));
+                return new ArithmeticEvaluator.Int32Holder(left.ToInt32() << (right.ToInt32() & 31));
             case TypeCode.Int64:
-                return new ArithmeticEvaluator.Int64Holder(left.ToInt642() << (right.ToInt322() & 63));
+                return new ArithmeticEvaluator.Int64Holder(left.ToInt64() << (right.ToInt32() & 63));
             default:
                 throw new System.InvalidOperationException();
         }
@@ -201,11 +201,11 @@ public partial class ArithmeticEvaluator
             case TypeCode.UInt16:
                 return new ArithmeticEvaluator.UInt16Value(operand != null ? operand.ToUInt16() : System.Convert.ToUInt16(value));
             case TypeCode.Int32:
-                return new ArithmeticEvaluator.Int32Holder(operand != null ? operand.ToInt322() : System.Convert.ToInt32(value));
+                return new ArithmeticEvaluator.Int32Holder(operand != null ? operand.ToInt32() : System.Convert.ToInt32(value));
             case TypeCode.UInt32:
                 return new ArithmeticEvaluator.UInt32Value(operand != null ? operand.ToUInt32() : System.Convert.ToUInt32(value));
             case TypeCode.Int64:
-                return new ArithmeticEvaluator.Int64Holder(operand != null ? operand.ToInt642() : System.Convert.ToInt64(value));
+                return new ArithmeticEvaluator.Int64Holder(operand != null ? operand.ToInt64() : System.Convert.ToInt64(value));
             case TypeCode.UInt64:
                 return new ArithmeticEvaluator.UInt64Value(operand != null ? operand.ToUInt64() : System.Convert.ToUInt64(value));
             case TypeCode.Single:
@@ -215,7 +215,7 @@ public partial class ArithmeticEvaluator
             case TypeCode.String:
                 // Operands go through ToString; a raw value is cast, so null stays null and a
                 // non-string throws InvalidCastException.
-                return new ArithmeticEvaluator.ArrayLiteral(operand != null ? operand.ToString() : (string) value);
+                return new ArithmeticEvaluator.StringValue(operand != null ? operand.ToString() : (string) value);
         }
         // IntPtr and UIntPtr report TypeCode.Object, so they need their own checks ahead of the
         // general value-type case.
@@ -229,15 +229,15 @@ public partial class ArithmeticEvaluator
         if (type == typeof (System.UIntPtr))
         {
             if (operand != null)
-                return new ArithmeticEvaluator.NUIntValue(operand.ToUIntPtr());
-            return new ArithmeticEvaluator.NUIntValue(value != null ? (System.UIntPtr) value : System.UIntPtr.Zero);
+                return new ArithmeticEvaluator.UIntPtrValue(operand.ToUIntPtr());
+            return new ArithmeticEvaluator.UIntPtrValue(value != null ? (System.UIntPtr) value : System.UIntPtr.Zero);
         }
         if (type.IsValueType)
         {
             if (operand != null)
-                return new ArithmeticEvaluator.HandleValue(operand.GetValue());
+                return new ArithmeticEvaluator.StructValue(operand.GetValue());
             // A null raw value is replaced by a default instance of the struct.
-            return new ArithmeticEvaluator.HandleValue(value != null ? value : System.Activator.CreateInstance(type));
+            return new ArithmeticEvaluator.StructValue(value != null ? value : System.Activator.CreateInstance(type));
         }
         if (type.IsArray)
         {
@@ -259,6 +259,6 @@ public partial class ArithmeticEvaluator
             return new ArithmeticEvaluator.PointerValue(System.Reflection.Pointer.Box(pointer, type), type);
         }
         // Any other reference type is wrapped unconverted.
-        return new ArithmeticEvaluator.ExceptionAction(operand != null ? operand.GetValue() : value);
+        return new ArithmeticEvaluator.ObjectValue(operand != null ? operand.GetValue() : value);
     }
 }

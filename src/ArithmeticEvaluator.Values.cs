@@ -2,7 +2,7 @@ using System;
 
 public partial class ArithmeticEvaluator
 {
-	private sealed partial class Int32Holder : EmptyValue
+	private sealed partial class Int32Holder : PrimitiveValue
 	{
 		/// <summary>
 		/// Converts the stored int to the requested type; with unsigned set, the bits are read as
@@ -60,7 +60,7 @@ public partial class ArithmeticEvaluator
 	/// Holds a 64-bit signed value; the To* methods use plain casts and keep only the low bits,
 	/// with no overflow check.
 	/// </summary>
-	private sealed class Int64Holder : EmptyValue
+	private sealed class Int64Holder : PrimitiveValue
 	{
 		private long longValue;
 
@@ -82,7 +82,7 @@ public partial class ArithmeticEvaluator
 		/// <summary>
 		/// Reinterprets the bits as unsigned: -1 becomes 18446744073709551615.
 		/// </summary>
-		public override Operand Normalize()
+		public override Operand ToUnsignedValue()
 		{
 			return new UInt64Value((ulong)longValue);
 		}
@@ -127,12 +127,12 @@ public partial class ArithmeticEvaluator
 			return (short)longValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)longValue;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return longValue;
 		}
@@ -218,7 +218,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class FloatValue : EmptyValue
+	private sealed partial class FloatValue : PrimitiveValue
 	{
 		private float floatValue;
 
@@ -265,12 +265,12 @@ public partial class ArithmeticEvaluator
 			return (short)floatValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)floatValue;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return (long)floatValue;
 		}
@@ -364,7 +364,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class DoubleValue : EmptyValue
+	private sealed partial class DoubleValue : PrimitiveValue
 	{
 		private double doubleValue;
 
@@ -409,12 +409,12 @@ public partial class ArithmeticEvaluator
 			return (short)doubleValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)doubleValue;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return (long)doubleValue;
 		}

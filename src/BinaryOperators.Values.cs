@@ -65,7 +65,7 @@ public partial class BinaryOperators {
         /// <summary>
         /// Reinterprets the same 64 bits as unsigned, so -1 becomes 18446744073709551615.
         /// </summary>
-        public override Operand Normalize() {
+        public override Operand ToUnsignedValue() {
             return new UInt64Value((ulong)int64Value);
         }
 
@@ -107,7 +107,7 @@ public partial class BinaryOperators {
             return (short)int64Value;
         }
 
-        public override int ToInt322() {
+        public override int ToInt32() {
             return (int)int64Value;
         }
 

@@ -59,9 +59,9 @@ public partial class BinaryOperators {
         // down to keep parameter order.
         for (int len = parameters.Length - 1; len >= 0; len -= 1) {
             Operand operand = PopOperand();
-            // Only operands whose IsNull() is true are recorded, and only these receive the
+            // Only operands whose IsReference() is true are recorded, and only these receive the
             // post-call value from args.
-            if (operand.IsNull())
+            if (operand.IsReference())
                 byrefrefs[len] = operand;
             args[len] = ConvertValue(operand, parameters[len].ParameterType).GetValue();
         }
