@@ -352,8 +352,8 @@ public partial class StackMachine
     }
 
     /// <summary>
-    /// Pops a try start offset and enters every declared block that starts there. Candidates keep
-    /// the outer block first, so the innermost one ends on top of EnteredBlocks.
+    /// Pops a try start offset and enters every declared block that starts there. Declared blocks
+    /// keep the outer block first, so the innermost one ends on top of EnteredBlocks.
     /// </summary>
     private void EnterTry()
     {
