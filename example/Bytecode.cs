@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 
 /// <summary>
@@ -42,7 +43,7 @@ public sealed class Bytecode
     public Bytecode StringToken(MethodBase method)
     {
         byte[] il = method.GetMethodBody().GetILAsByteArray();
-        return Int32(BitConverter.ToInt32(il, Array.IndexOf(il, (byte)0x72) + 1));
+        return Int32(BitConverter.ToInt32(il, Array.IndexOf(il, (byte)OpCodes.Ldstr.Value) + 1));
     }
 
     public Bytecode Label(string name)
